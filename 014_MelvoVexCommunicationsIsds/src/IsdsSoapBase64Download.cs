@@ -63,8 +63,12 @@ internal static class IsdsSoapBase64Download
             // Reading is streaming, so large attachments are never held in memory as a whole; DTDs
             // and external resolution are disabled.
             using var reader = XmlReader.Create(xmlStream, settings);
-            while (await reader.ReadAsync().ConfigureAwait(false))
+            // After ReadElementContent*/Skip the reader already stands on the next node, which must
+            // not be skipped by another read.
+            var onNextNode = false;
+            while (onNextNode || await reader.ReadAsync().ConfigureAwait(false))
             {
+                onNextNode = false;
                 cancellationToken.ThrowIfCancellationRequested();
                 
                 // Leaving a Fault ends the fault mode, so later elements are read as normal status
@@ -90,6 +94,7 @@ internal static class IsdsSoapBase64Download
                     if (local == "faultstring" || local == "Text")
                     {
                         var s = await reader.ReadElementContentAsStringAsync().ConfigureAwait(false);
+                        onNextNode = true;
                         // The code is set to SOAP_FAULT only when no faultcode or Value has set it
                         // yet.
                         if (string.IsNullOrWhiteSpace(code)) code = "SOAP_FAULT";
@@ -98,6 +103,7 @@ internal static class IsdsSoapBase64Download
                     else if (local == "faultcode" || local == "Value")
                     {
                         var s = await reader.ReadElementContentAsStringAsync().ConfigureAwait(false);
+                        onNextNode = true;
                         if (!string.IsNullOrWhiteSpace(s)) code = s.Trim();
                     }
                     continue;
@@ -116,12 +122,14 @@ internal static class IsdsSoapBase64Download
                 if (local.EndsWith("StatusCode", StringComparison.Ordinal))
                 {
                     var s = await reader.ReadElementContentAsStringAsync().ConfigureAwait(false);
+                    onNextNode = true;
                     code = s.Trim();
                     continue;
                 }
                 if (local.EndsWith("StatusMessage", StringComparison.Ordinal))
                 {
                     var s = await reader.ReadElementContentAsStringAsync().ConfigureAwait(false);
+                    onNextNode = true;
                     message = s.Trim();
                     continue;
                 }
@@ -135,6 +143,7 @@ internal static class IsdsSoapBase64Download
                 if (!string.IsNullOrEmpty(code) && !IsdsStatusParser.IsSuccess(code))
                 {
                     await reader.SkipAsync().ConfigureAwait(false);
+                    onNextNode = true;
                     continue;
                 }
 
@@ -160,6 +169,7 @@ internal static class IsdsSoapBase64Download
                     await fs.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
                     bytesWritten += read;
                 }
+                onNextNode = true;
             }
         }
         catch

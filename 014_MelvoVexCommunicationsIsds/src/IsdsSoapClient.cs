@@ -27,8 +27,9 @@ internal class IsdsSoapClient
     /// </summary>
     public async Task<XDocument> PostAsync(
         string url, string operationBody, IsdsCredentials credentials,
-        CancellationToken cancellationToken = default, string? correlationId = null)
+        CancellationToken cancellationToken = default, string? correlationId = null, string? targetDbId = null)
     {
+        correlationId ??= targetDbId;
         var soapEnvelope = BuildSoapEnvelope(operationBody);
         var client = _httpClientFactory.CreateClient("IsdsClient");
 
@@ -51,7 +52,7 @@ internal class IsdsSoapClient
             "isds", ExtractOperationName(operationBody), correlationId,
             soapEnvelope, responseText,
             new Dictionary<string, string> { ["url"] = url, ["httpStatus"] = ((int)response.StatusCode).ToString() },
-            cancellationToken: cancellationToken);
+            ct: cancellationToken);
 
         // The auth check comes before parsing because a 401 or 403 body may be empty or not be
         // XML.

@@ -127,20 +127,20 @@ internal class IsdsSoapClient12
             // Capture runs only after a successful extraction; if extraction throws, the stream is
             // still disposed in finally but nothing is recorded.
             await _diagnostics.CaptureAsync(
-                channel: "isds",
+                module: "isds",
                 operation: ExtractOperationName(operationBody),
                 correlationId: correlationId,
                 request: soapEnvelope,
                 response: "[streamováno do souboru, status=" + result.Code + ", dmFileDescr=" + result.DmFileDescr + "]",
-                metadata: new Dictionary<string, string>
+                meta: new Dictionary<string, string>
                 {
                     ["url"] = url,
                     ["httpStatus"] = ((int)httpResponse.StatusCode).ToString(),
                     ["outputFilePath"] = outputFilePath
                 },
                 responseFilePath: outputFilePath,
-                responseExtension: ".bin",
-                cancellationToken: cancellationToken);
+                responseBytesExtension: ".bin",
+                ct: cancellationToken);
             return result;
         }
         finally
@@ -190,17 +190,17 @@ internal class IsdsSoapClient12
         // The reply is recorded before the auth and empty-body checks, so failed exchanges,
         // including HTML error pages, also end up in diagnostics.
         await _diagnostics.CaptureAsync(
-            channel: "isds",
+            module: "isds",
             operation: operationName,
             correlationId: correlationId,
             request: requestCapture ?? "[streamované tělo – neukládá se]",
             response: responseText,
-            metadata: new Dictionary<string, string>
+            meta: new Dictionary<string, string>
             {
                 ["url"]       = url,
                 ["httpStatus"] = ((int)response.StatusCode).ToString()
             },
-            cancellationToken: cancellationToken);
+            ct: cancellationToken);
 
         // Při neplatných údajích může ISDS místo SOAP vrátit HTML stránku.
         IsdsHttpAuth.ThrowIfAuthFailed(response.StatusCode);
