@@ -41,3 +41,28 @@ public enum VysledekKodType
     OK,
     CHYBA,
 }
+
+[GeneratedCode("System.ServiceModel", "4.0.0.0")]
+[MessageContract(IsWrapped = false)]
+public class EpodaniValidaceRequest
+{
+    [MessageBodyMember(Namespace = "urn:cz:isvs:cssz:schemas:ePodaniValidace:v1", Order = 0)]
+    public ValidujPodaniType? ValidujPodani;
+
+    public EpodaniValidaceRequest()
+    {
+    }
+
+    public EpodaniValidaceRequest(ValidujPodaniType validujPodani)
+    {
+        ValidujPodani = validujPodani;
+    }
+}
+
+[GeneratedCode("System.ServiceModel", "4.0.0.0")]
+[MessageContract(IsWrapped = false)]
+public class EpodaniValidaceResponse
+{
+    [MessageBodyMember(Namespace = "urn:cz:isvs:cssz:schemas:ePodaniValidace:v1", Order = 0)]
+    public ValidujPodaniOdpovedType? ValidujPodaniOdpoved;
+}

@@ -1,4 +1,6 @@
 using System;
+using System.Text;
+using System.Xml.Linq;
 
 
 namespace MelvoVex.Communications.Cssz.Submission.Internal;
@@ -68,4 +70,86 @@ internal sealed class CsszParsedMessage
 
     // Encrypted response data
     public byte[]? EncryptedResponseData { get; set; }
+}
+
+
+/// <summary>
+/// Reads a GovTalk reply: MessageDetails (Qualifier, Function, CorrelationID, GatewayTimestamp,
+/// PollInterval), GovTalkErrors/Error (RaisedBy, Number, Type, Text), GatewayAdditions/VrepTimestamp@valid
+/// and the czXMLCl Message in Body (Header/Timestamp, Header/Result, encrypted Body with the protocol).
+/// Elements are matched by local name.
+/// </summary>
+internal static class GovTalkParser
+{
+    /// <summary>Throws when the text is not a GovTalk envelope (e.g. an HTML error page).</summary>
+    public static GovTalkParsedResponse ParseXml(string xml)
+    {
+        var root = XDocument.Parse(xml).Root;
+        if (root is null || root.Name.LocalName != "GovTalkMessage")
+            throw new InvalidOperationException($"Odpověď ČSSZ není GovTalk zpráva: {xml[..Math.Min(200, xml.Length)]}");
+
+        var details = Child(Child(root, "Header"), "MessageDetails");
+        var pollInterval = Child(details, "PollInterval");
+        var govTalkDetails = Child(root, "GovTalkDetails");
+        var error = Child(Child(govTalkDetails, "GovTalkErrors"), "Error");
+
+        var parsed = new GovTalkParsedResponse
+        {
+            CorrelationId = NullIfEmpty(Child(details, "CorrelationID")?.Value.Trim()),
+            Function = Child(details, "Function")?.Value.Trim(),
+            Qualifier = Child(details, "Qualifier")?.Value.Trim(),
+            GatewayTimestamp = Child(details, "GatewayTimestamp")?.Value.Trim(),
+            PollIntervalRaw = pollInterval is null ? null : (string?)pollInterval.Attribute("Interval") ?? pollInterval.Value.Trim(),
+            ErrNumber = Child(error, "Number")?.Value.Trim(),
+            ErrText = Child(error, "Text")?.Value.Trim(),
+            ErrRaisedBy = Child(error, "RaisedBy")?.Value.Trim(),
+            ErrType = Child(error, "Type")?.Value.Trim(),
+            VrepTimestampValid = IsYes((string?)Child(Child(govTalkDetails, "GatewayAdditions"), "VrepTimestamp")?.Attribute("valid")),
+        };
+
+        var message = Child(Child(root, "Body"), "Message");
+        if (message is not null)
+            parsed.CsszMessage = ParseMessage(message);
+        return parsed;
+    }
+
+    private static CsszParsedMessage ParseMessage(XElement message)
+    {
+        var header = Child(message, "Header");
+        var timestamp = Child(header, "Timestamp");
+        var result = Child(header, "Result");
+        var body = Child(message, "Body");
+
+        var parsed = new CsszParsedMessage
+        {
+            TimestampDate = (string?)timestamp?.Attribute("date"),
+            TimestampTime = (string?)timestamp?.Attribute("time"),
+            SignatureValid = IsYes((string?)timestamp?.Attribute("signatureValid")),
+            ResultType = (string?)result?.Attribute("type"),
+            CountTotal = (int?)result?.Attribute("total"),
+            CountErrors = (int?)result?.Attribute("errors"),
+            CountWarn = (int?)result?.Attribute("warnings"),
+            MainErrNum = NullIfEmpty((string?)result?.Attribute("mainErrorNumber")),
+            MainErrMsg = NullIfEmpty((string?)result?.Attribute("mainErrorMessage")),
+            RawXml = message.ToString(SaveOptions.DisableFormatting),
+        };
+
+        if (!string.IsNullOrWhiteSpace(body?.Value))
+        {
+            parsed.EncryptedResponseData = Convert.FromBase64String(body.Value.Trim());
+            // The protocol is encrypted for the sender's certificate; without its key the whole
+            // Message stays as the raw XML.
+            var protocol = CsszMessageCrypto.DecryptAndDecompress(parsed.EncryptedResponseData);
+            if (protocol.Length > 0)
+                parsed.RawXml = Encoding.UTF8.GetString(protocol);
+        }
+        return parsed;
+    }
+
+    private static XElement? Child(XElement? parent, string localName) =>
+        parent?.Elements().FirstOrDefault(e => e.Name.LocalName == localName);
+
+    private static bool IsYes(string? value) => value is "yes" or "true" or "1";
+
+    private static string? NullIfEmpty(string? value) => string.IsNullOrEmpty(value) ? null : value;
 }

@@ -12,7 +12,7 @@ public class CsszSubmitResult
     /// Completion is derived from State only; IsSuccess is set separately and is not checked
     /// against it.
     /// </summary>
-    public bool IsCompleted => State is CsszSubmissionState.Succeeded or CsszSubmissionState.Failed;
+    public bool IsCompleted => State is CsszSubmissionState.Done or CsszSubmissionState.Rejected or CsszSubmissionState.Error;
     public bool IsSuccess { get; init; }
     public int? FormCount { get; init; }
     public int? ErrorCount { get; init; }

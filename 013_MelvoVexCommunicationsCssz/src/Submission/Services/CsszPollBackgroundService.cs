@@ -255,7 +255,7 @@ public sealed class CsszPollBackgroundService : BackgroundService
             SubmissionId = submissionId,
             CorrelationId = correlationId,
 
-            State = isError ? CsszSubmissionState.Error : CsszSubmissionState.Completed,
+            State = isError ? CsszSubmissionState.Error : CsszSubmissionState.Done,
             // Úspěch = není GovTalk Error a zpráva ČSSZ nehlásí žádné chyby.
             IsSuccess = !isError && (csszMsg?.CountErrors == 0 || csszMsg?.CountErrors == null),
 

@@ -577,7 +577,7 @@ internal sealed class CsszSubmissionService : ICsszSubmissionService
         {
             SubmissionId = submissionId,
             CorrelationId = correlationId,
-            State = isError ? CsszSubmissionState.Error : CsszSubmissionState.Completed,
+            State = isError ? CsszSubmissionState.Error : CsszSubmissionState.Done,
             IsSuccess = !isError && (msg?.CountErrors ?? 0) == 0,
             FormCount = msg?.CountTotal,
             ErrorCount = msg?.CountErrors,

@@ -274,7 +274,7 @@ public sealed class CsszSubmissionStore
         lock (_sync)
         {
             return _cache.Values
-                .Where(s => s.State is CsszSubmissionState.Submitted or CsszSubmissionState.Polling
+                .Where(s => s.State is CsszSubmissionState.Pending or CsszSubmissionState.Processing
                             && s.NextPollAt <= now)
                 .ToList();
         }
@@ -285,7 +285,7 @@ public sealed class CsszSubmissionStore
         RefreshIfChanged(force: true);
         lock (_sync)
         {
-            return _cache.Values.Any(s => s.State is CsszSubmissionState.Submitted or CsszSubmissionState.Polling);
+            return _cache.Values.Any(s => s.State is CsszSubmissionState.Pending or CsszSubmissionState.Processing);
         }
     }
 
