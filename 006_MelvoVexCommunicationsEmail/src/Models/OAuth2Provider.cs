@@ -1,0 +1,7 @@
+namespace MelvoVex.Communications.Email.Models;
+
+public enum OAuth2Provider
+{
+    Gmail,
+    Outlook
+}
