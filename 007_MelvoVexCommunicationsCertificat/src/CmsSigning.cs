@@ -53,8 +53,10 @@ public static class CmsSigning
             signer.PrivateKey = privateKey;
         }
 
-        // PKCS#1 padding is used only when the caller has not chosen a padding.
-        signer.SignaturePadding ??= RSASignaturePadding.Pkcs1;
+        // PKCS#1 padding is used only for RSA keys and only when the caller has not chosen a
+        // padding; EC keys must be signed without one.
+        if (privateKey != null || signer.Certificate?.PublicKey.Oid.Value == "1.2.840.113549.1.1.1")
+            signer.SignaturePadding ??= RSASignaturePadding.Pkcs1;
         // silent: false lets the provider show its PIN or card dialog instead of failing because
         // interaction is not allowed.
         signedCms.ComputeSignature(signer, silent: false);
