@@ -72,7 +72,7 @@ public sealed class PzpV2XmlValidator
             return rootCheck;
         }
 
-        var result = _xmlValidator.Validate(xml, xsd, triedniKody: null);
+        var result = _xmlValidator.Validate(xml, xsd, additionalSchemas: null);
         if (result.Valid)
         {
             return null;
