@@ -19,7 +19,6 @@ using MelvoVex.Communications.Cssz.Models;
 using MelvoVex.Communications.Isds.Services;
 using MelvoVex.Communications.Isds.Models;
 using MelvoVex.Communications.Epmf.Services;
-using MelvoVex.Communications.Fio.Services;
 using MelvoVex.Communications.Ares;
 using MelvoVex.Communications.Ares.Services;
 using MelvoVex.Communications.Vat;
@@ -378,8 +377,9 @@ public class Program
             }
             finally
             {
-                // The buffer is disposed on every path. When the endpoint throws, the original
-                // body stream has not been put back on the response by this middleware.
+                // The original body is put back on every path, so when the endpoint throws the
+                // outer handler writes its JSON error to the client, not to the disposed buffer.
+                context.Response.Body = originalBody;
                 await buffer.DisposeAsync();
             }
         });
@@ -451,9 +451,9 @@ public class Program
                 // A diagnostic capture is taken before validation. When a file path is given, only
                 // the path text is recorded, not the file contents.
                 if (diagnostics.IsEnabled)
-                    await diagnostics.CaptureAsync("cssz", "validate", caller: null,
-                        inputSource: !string.IsNullOrEmpty(request.XmlContent) ? request.XmlContent : $"[XmlFilePath: {request.XmlFilePath}]",
-                        inputExt: null, parameters: new Dictionary<string, string> { ["useProduction"] = request.UseProduction.ToString() });
+                    await diagnostics.CaptureAsync("cssz", "validate", correlationId: GetCorrelationId(),
+                        request: !string.IsNullOrEmpty(request.XmlContent) ? request.XmlContent : $"[XmlFilePath: {request.XmlFilePath}]",
+                        response: null, meta: new Dictionary<string, string> { ["useProduction"] = request.UseProduction.ToString() });
 
                 // The file path takes precedence. If both XmlFilePath and XmlContent are set, the
                 // content is ignored.
@@ -1650,9 +1650,9 @@ public class Program
             });
         }
 
-        // RunAsync returns only after shutdown. The instance lock is then released on the same
+        // Run blocks the main thread until shutdown, so the instance lock is released on the same
         // thread that acquired it, as a Mutex requires.
-        await app.RunAsync();
+        app.Run();
         serverMutex.ReleaseMutex();
         serverMutex.Dispose();
     }
