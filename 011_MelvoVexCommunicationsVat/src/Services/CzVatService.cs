@@ -258,7 +258,8 @@ internal class CzVatService : ICzVatService
                 {
                     // A missing or unparsable date leaves publishDate at its default value,
                     // DateOnly.MinValue.
-                    DateOnly.TryParse(ucetEl.Attribute("datumZverejneni")?.Value, out var publishDate);
+                    DateOnly.TryParseExact(ucetEl.Attribute("datumZverejneni")?.Value, "dd.MM.yyyy",
+                        System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var publishDate);
 
                     var standardEl = ucetEl.Element(ns + "standardniUcet");
                     if (standardEl != null)
