@@ -1,0 +1,148 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace FComm.Tests;
+
+/// <summary>
+/// Starts stubs/OutsideServices and then the real FComm server (dotnet FComm.dll) once per test run,
+/// with HOME set to a fresh folder and the server's outside traffic sent through the stand-in.
+/// </summary>
+public sealed class ServerFixture : IAsyncLifetime
+{
+    public static readonly string RepoRoot = FindRepoRoot();
+    private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("fcomm-tests-").FullName;
+    public string StubDir => Path.Combine(Root, "stub");
+    public JsonElement Ports { get; private set; }
+    public FCommServer Server { get; private set; } = null!;
+    public HttpClient Api => Server.Api;
+    private Process? _stub;
+
+    public static string FCommDll => Path.Combine(RepoRoot, "003_FComm", "bin", Configuration, "net10.0", "FComm.dll");
+
+    public async Task InitializeAsync()
+    {
+        var stubDll = Path.Combine(RepoRoot, "stubs", "OutsideServices", "bin", Configuration, "net10.0", "OutsideServices.dll");
+        _stub = Process.Start(new ProcessStartInfo("dotnet", ["exec", stubDll, "--dir", StubDir]) { UseShellExecute = false, RedirectStandardOutput = true });
+        var portsFile = Path.Combine(StubDir, "ports.json");
+        await WaitUntil(() => File.Exists(portsFile), TimeSpan.FromSeconds(30), "OutsideServices did not start");
+        Ports = JsonDocument.Parse(File.ReadAllText(portsFile)).RootElement;
+        Server = await FCommServer.StartAsync(this, Path.Combine(Root, "home"));
+    }
+
+    public int Port(string name) => Ports.GetProperty(name).GetInt32();
+
+    /// <summary>The environment the README gives the server: outside traffic through the stand-in.</summary>
+    public Dictionary<string, string> ServerEnvironment(string home) => new()
+    {
+        ["HOME"] = home,
+        ["HTTPS_PROXY"] = $"http://127.0.0.1:{Port("proxyPort")}",
+        ["NO_PROXY"] = "localhost,127.0.0.1",
+        ["SSL_CERT_FILE"] = Path.Combine(StubDir, "ca.pem"),
+    };
+
+    public async Task DisposeAsync()
+    {
+        await Server.DisposeAsync();
+        try { _stub?.Kill(true); } catch (InvalidOperationException) { }
+    }
+
+    public static async Task WaitUntil(Func<bool> condition, TimeSpan timeout, string message)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (sw.Elapsed > timeout) throw new TimeoutException(message);
+            await Task.Delay(100);
+        }
+    }
+
+    private static string FindRepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir!.FullName, "FComm.sln")))
+            dir = dir.Parent;
+        return dir.FullName;
+    }
+}
+
+[CollectionDefinition("server")]
+public sealed class ServerCollection : ICollectionFixture<ServerFixture>;
+
+/// <summary>One FComm server process with its own HOME, found through its runtime file.</summary>
+public sealed class FCommServer : IAsyncDisposable
+{
+    public string Home { get; private init; } = "";
+    public string DataDir => Path.Combine(Home, ".local", "share", "VELRONIX software", "fcomm");
+    public string RuntimeFile => Path.Combine(DataDir, "fcomm_runtime_0.json");
+    public Process Process { get; private set; } = null!;
+    public System.Text.StringBuilder Output { get; } = new();
+    public JsonElement Runtime { get; private set; }
+    public HttpClient Api { get; private set; } = null!;
+
+    /// <summary>Starts the server in <paramref name="home"/> after <paramref name="prepare"/> has laid out its files.</summary>
+    public static async Task<FCommServer> StartAsync(ServerFixture fixture, string home, Action<FCommServer>? prepare = null, params string[] args)
+    {
+        var server = new FCommServer { Home = home };
+        Directory.CreateDirectory(server.DataDir);
+        File.WriteAllText(Path.Combine(server.DataDir, "server-config.json"), new JsonObject
+        {
+            ["Update"] = new JsonObject { ["ManifestUrl"] = $"http://127.0.0.1:{fixture.Port("httpPort")}/fcomm" },
+            ["VzpAis"] = new JsonObject
+            {
+                ["GatewayUrl"] = $"http://127.0.0.1:{fixture.Port("httpPort")}/vzp/kom_brana.phtml",
+                ["PortalSignPemUrl"] = $"http://127.0.0.1:{fixture.Port("httpPort")}/vzp/portal_sign.pem",
+            },
+        }.ToJsonString());
+        prepare?.Invoke(server);
+
+        var psi = new ProcessStartInfo("dotnet", ["exec", ServerFixture.FCommDll, .. args])
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            WorkingDirectory = home,
+        };
+        foreach (var (key, value) in fixture.ServerEnvironment(home))
+            psi.Environment[key] = value;
+        server.Process = Process.Start(psi)!;
+        server.Process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (server.Output) server.Output.AppendLine(e.Data); };
+        server.Process.BeginOutputReadLine();
+        if (args.Length == 0)
+            await server.ConnectAsync();
+        return server;
+    }
+
+    public async Task ConnectAsync()
+    {
+        await ServerFixture.WaitUntil(() => File.Exists(RuntimeFile) || Process.HasExited, TimeSpan.FromSeconds(60), "FComm did not write its runtime file");
+        if (Process.HasExited) throw new InvalidOperationException($"FComm ended with exit code {Process.ExitCode}");
+        Runtime = JsonDocument.Parse(File.ReadAllText(RuntimeFile)).RootElement;
+        Api = new HttpClient { BaseAddress = new Uri(Runtime.GetProperty("BaseUrl").GetString()!), Timeout = TimeSpan.FromMinutes(3) };
+        Api.DefaultRequestHeaders.Add("X-FComm-Token", Runtime.GetProperty("Token").GetString());
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (Process.HasExited) return;
+        try { await Api.PostAsync("/admin/shutdown", null); } catch (HttpRequestException) { }
+        if (!Process.WaitForExit(10000)) Process.Kill(true);
+    }
+}
+
+public static class HttpJson
+{
+    public static async Task<JsonElement> GetJson(this HttpClient http, string url)
+    {
+        using var response = await http.GetAsync(url);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    public static async Task<JsonElement> PostJson(this HttpClient http, string url, object? body)
+    {
+        using var response = await http.PostAsJsonAsync(url, body);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+}
