@@ -241,7 +241,7 @@ public class FioService : IFioService
                     var parent = item.Parent;
                     // Stops at the ordersDetails element, so a message with no id-bearing ancestor
                     // below it gets the plain key "message".
-                    while (parent != null && parent != element)
+                    while (parent != null && parent.Name.LocalName != "ordersDetails")
                     {
                         var attId = parent.Attribute("id")?.Value;
                         if (!string.IsNullOrEmpty(attId))
@@ -257,16 +257,15 @@ public class FioService : IFioService
                     // into one line.
                     var currentText = sb.ToString();
                     
-                    // Relies on AppendLine writing "\r\n", which holds only where
-                    // Environment.NewLine is "\r\n"; elsewhere the key is never found and each
-                    // message gets its own line.
-                    var idx = currentText.LastIndexOf("\r\n" + key + "=", StringComparison.Ordinal);
+                    // AppendLine ends each line with Environment.NewLine, so the key is looked up
+                    // after that.
+                    var newLine = Environment.NewLine;
+                    var idx = currentText.LastIndexOf(newLine + key + "=", StringComparison.Ordinal);
                     if (idx >= 0)
                     {
-                        // Skips the two newline characters, the key and the "=" to reach the start
-                        // of the value.
-                        var valueStart = idx + 2 + key.Length + 1; // "\r\n" + key + "="
-                        var valueEnd = valueStart + currentText.Substring(valueStart).IndexOf("\r\n", StringComparison.Ordinal);
+                        // Skips the newline, the key and the "=" to reach the start of the value.
+                        var valueStart = idx + newLine.Length + key.Length + 1;
+                        var valueEnd = valueStart + currentText.Substring(valueStart).IndexOf(newLine, StringComparison.Ordinal);
                         // Inserts before that line's line break, so the line gets "value||" added
                         // to its end.
                         sb.Insert(valueEnd, item.Value + cOddMsg);

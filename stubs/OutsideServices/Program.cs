@@ -44,6 +44,7 @@ var smtpUsers = data["smtpUsers"]!.AsObject().ToDictionary(u => u.Key, u => (str
 var smtp = new SmtpReceiver(dir, (user, password) => smtpUsers.TryGetValue(user, out var p) && p == password, oauth.CheckAccessToken);
 VatHandlers.Map(app, data);
 oauth.Map(app, dir);
+new FioHandlers(data).Map(app);
 
 await app.StartAsync();
 var addresses = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()

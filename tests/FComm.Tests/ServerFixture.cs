@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -30,7 +32,28 @@ public sealed class ServerFixture : IAsyncLifetime
         var portsFile = Path.Combine(StubDir, "ports.json");
         await WaitUntil(() => File.Exists(portsFile), TimeSpan.FromSeconds(30), "OutsideServices did not start");
         Ports = JsonDocument.Parse(File.ReadAllText(portsFile)).RootElement;
-        Server = await FCommServer.StartAsync(this, Path.Combine(Root, "home"));
+        Server = await FCommServer.StartAsync(this, Path.Combine(Root, "home"), s =>
+        {
+            s.AddCertificate(Rsa);
+            s.AddCertificate(Ec);
+            s.AddCertificate(Expired);
+        });
+    }
+
+    /// <summary>Certificates with their keys in the shared server's CurrentUser\My store.</summary>
+    public X509Certificate2 Rsa { get; } = SelfSigned("CN=Test RSA, O=Testovací firma", RSA.Create(2048), DateTime.UtcNow.AddYears(1));
+    public X509Certificate2 Ec { get; } = SelfSigned("CN=Test EC", ECDsa.Create(ECCurve.NamedCurves.nistP256), DateTime.UtcNow.AddYears(1));
+    public X509Certificate2 Expired { get; } = SelfSigned("CN=Test Expired", RSA.Create(2048), DateTime.UtcNow.AddDays(-1));
+
+    public static X509Certificate2 SelfSigned(string subject, AsymmetricAlgorithm key, DateTime notAfter)
+    {
+        var request = key is RSA rsa
+            ? new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            : new CertificateRequest(subject, (ECDsa)key, HashAlgorithmName.SHA256);
+        request.CertificateExtensions.Add(new X509KeyUsageExtension(
+            X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.KeyEncipherment, false));
+        using var cert = request.CreateSelfSigned(notAfter.AddYears(-2), notAfter);
+        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
     }
 
     public int Port(string name) => Ports.GetProperty(name).GetInt32();
@@ -113,6 +136,14 @@ public sealed class FCommServer : IAsyncDisposable
         if (args.Length == 0)
             await server.ConnectAsync();
         return server;
+    }
+
+    /// <summary>Puts the certificate with its key into CurrentUser\My as .NET keeps it on Linux.</summary>
+    public void AddCertificate(X509Certificate2 certificate)
+    {
+        var store = Path.Combine(Home, ".dotnet", "corefx", "cryptography", "x509stores", "my");
+        Directory.CreateDirectory(store);
+        File.WriteAllBytes(Path.Combine(store, certificate.Thumbprint + ".pfx"), certificate.Export(X509ContentType.Pfx));
     }
 
     public async Task ConnectAsync()
