@@ -45,6 +45,7 @@ var smtp = new SmtpReceiver(dir, (user, password) => smtpUsers.TryGetValue(user,
 VatHandlers.Map(app, data);
 oauth.Map(app, dir);
 new FioHandlers(data).Map(app);
+AresHandlers.Map(app, data);
 
 await app.StartAsync();
 var addresses = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
