@@ -46,6 +46,7 @@ VatHandlers.Map(app, data);
 oauth.Map(app, dir);
 new FioHandlers(data).Map(app);
 AresHandlers.Map(app, data);
+new EpmfHandlers(ca).Map(app);
 
 await app.StartAsync();
 var addresses = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
