@@ -58,6 +58,25 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public int Port(string name) => Ports.GetProperty(name).GetInt32();
 
+    /// <summary>A client that reaches outside hosts as the server does: through the stand-in, trusting its CA.</summary>
+    public HttpClient StandInBrowser()
+    {
+        var ca = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(StubDir, "ca.pem")));
+        var handler = new HttpClientHandler
+        {
+            AllowAutoRedirect = false,
+            Proxy = new System.Net.WebProxy($"http://127.0.0.1:{Port("proxyPort")}") { BypassProxyOnLocal = true },
+            ServerCertificateCustomValidationCallback = (_, cert, chain, _) =>
+            {
+                chain!.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                chain.ChainPolicy.CustomTrustStore.Add(ca);
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                return chain.Build(cert!);
+            },
+        };
+        return new HttpClient(handler);
+    }
+
     /// <summary>The environment the README gives the server: outside traffic through the stand-in.</summary>
     public Dictionary<string, string> ServerEnvironment(string home) => new()
     {
