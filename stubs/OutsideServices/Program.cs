@@ -47,6 +47,7 @@ oauth.Map(app, dir);
 new FioHandlers(data).Map(app);
 AresHandlers.Map(app, data);
 new EpmfHandlers(ca).Map(app);
+new CsszHandlers(ca).Map(app);
 
 await app.StartAsync();
 var addresses = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
