@@ -48,6 +48,7 @@ new FioHandlers(data).Map(app);
 AresHandlers.Map(app, data);
 new EpmfHandlers(ca).Map(app);
 new CsszHandlers(ca).Map(app);
+new PzpHandlers(ca).Map(app);
 
 await app.StartAsync();
 var addresses = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
