@@ -49,6 +49,7 @@ AresHandlers.Map(app, data);
 new EpmfHandlers(ca).Map(app);
 new CsszHandlers(ca).Map(app);
 new PzpHandlers(ca).Map(app);
+new IsdsHandlers(data, ca).Map(app);
 
 await app.StartAsync();
 var addresses = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
