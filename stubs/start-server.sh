@@ -18,5 +18,5 @@ mkdir -p "$data"
 {"Update":{"ManifestUrl":"http://127.0.0.1:$http/fcomm"},
  "VzpAis":{"GatewayUrl":"http://127.0.0.1:$http/vzp/kom_brana.phtml","PortalSignPemUrl":"http://127.0.0.1:$http/vzp/portal_sign.pem"}}
 JSON
-HTTPS_PROXY="http://127.0.0.1:$(port proxyPort)" NO_PROXY=localhost,127.0.0.1 SSL_CERT_FILE="$dir/ca.pem" \
+PATH="$root/stubs:$root/.tools:$PATH" HTTPS_PROXY="http://127.0.0.1:$(port proxyPort)" NO_PROXY=localhost,127.0.0.1 SSL_CERT_FILE="$dir/ca.pem" \
   dotnet "$root/003_FComm/bin/Debug/net10.0/FComm.dll"

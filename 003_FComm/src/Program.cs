@@ -1507,8 +1507,10 @@ public class Program
         {
             try
             {
-                // ApplyAsync only starts the update. Progress is reported through /update/status.
-                await updateService.ApplyAsync(channel, ct);
+                // ApplyAsync only starts the update. Progress is reported through /update/status;
+                // false means it did not start (installer-managed, or a channel the service refuses).
+                if (!await updateService.ApplyAsync(channel, ct))
+                    return ErrorResult(updateService.GetStatus().Error ?? "Update nelze spustit.", "UPDATE");
                 return Results.Ok(new { success = true, message = "Update zahájen. Sledujte stav přes GET /update/status." });
             }
             catch (Exception ex)

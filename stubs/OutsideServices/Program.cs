@@ -50,6 +50,7 @@ new EpmfHandlers(ca).Map(app);
 new CsszHandlers(ca).Map(app);
 new PzpHandlers(ca).Map(app);
 new IsdsHandlers(data, ca).Map(app);
+UpdateHandlers.Map(app, data, dir);
 
 await app.StartAsync();
 var addresses = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()

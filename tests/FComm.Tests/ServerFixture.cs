@@ -84,6 +84,8 @@ public sealed class ServerFixture : IAsyncLifetime
         ["HTTPS_PROXY"] = $"http://127.0.0.1:{Port("proxyPort")}",
         ["NO_PROXY"] = "localhost,127.0.0.1",
         ["SSL_CERT_FILE"] = Path.Combine(StubDir, "ca.pem"),
+        // powershell.exe (stubs/) for the updater, handing on to pwsh from .tools.
+        ["PATH"] = $"{Path.Combine(RepoRoot, "stubs")}:{Path.Combine(RepoRoot, ".tools")}:{Environment.GetEnvironmentVariable("PATH")}",
     };
 
     public async Task DisposeAsync()
@@ -126,11 +128,12 @@ public sealed class FCommServer : IAsyncDisposable
     public HttpClient Api { get; private set; } = null!;
 
     /// <summary>Starts the server in <paramref name="home"/> after <paramref name="prepare"/> has laid out its files.</summary>
-    public static async Task<FCommServer> StartAsync(ServerFixture fixture, string home, Action<FCommServer>? prepare = null, params string[] args)
+    public static async Task<FCommServer> StartAsync(ServerFixture? fixture, string home, Action<FCommServer>? prepare = null, string? dll = null)
     {
         var server = new FCommServer { Home = home };
         Directory.CreateDirectory(server.DataDir);
-        File.WriteAllText(Path.Combine(server.DataDir, "server-config.json"), new JsonObject
+        if (fixture is not null)
+            File.WriteAllText(Path.Combine(server.DataDir, "server-config.json"), new JsonObject
         {
             ["Update"] = new JsonObject { ["ManifestUrl"] = $"http://127.0.0.1:{fixture.Port("httpPort")}/fcomm" },
             ["VzpAis"] = new JsonObject
@@ -141,19 +144,19 @@ public sealed class FCommServer : IAsyncDisposable
         }.ToJsonString());
         prepare?.Invoke(server);
 
-        var psi = new ProcessStartInfo("dotnet", ["exec", ServerFixture.FCommDll, .. args])
+        var psi = new ProcessStartInfo("dotnet", ["exec", dll ?? ServerFixture.FCommDll])
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
             WorkingDirectory = home,
+            Environment = { ["HOME"] = home },
         };
-        foreach (var (key, value) in fixture.ServerEnvironment(home))
+        foreach (var (key, value) in fixture?.ServerEnvironment(home) ?? [])
             psi.Environment[key] = value;
         server.Process = Process.Start(psi)!;
         server.Process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (server.Output) server.Output.AppendLine(e.Data); };
         server.Process.BeginOutputReadLine();
-        if (args.Length == 0)
-            await server.ConnectAsync();
+        await server.ConnectAsync();
         return server;
     }
 
@@ -168,7 +171,7 @@ public sealed class FCommServer : IAsyncDisposable
     public async Task ConnectAsync()
     {
         await ServerFixture.WaitUntil(() => File.Exists(RuntimeFile) || Process.HasExited, TimeSpan.FromSeconds(60), "FComm did not write its runtime file");
-        if (Process.HasExited) throw new InvalidOperationException($"FComm ended with exit code {Process.ExitCode}");
+        if (!File.Exists(RuntimeFile)) throw new InvalidOperationException($"FComm ended with exit code {Process.ExitCode}");
         Runtime = JsonDocument.Parse(File.ReadAllText(RuntimeFile)).RootElement;
         Api = new HttpClient { BaseAddress = new Uri(Runtime.GetProperty("BaseUrl").GetString()!), Timeout = TimeSpan.FromMinutes(3) };
         Api.DefaultRequestHeaders.Add("X-FComm-Token", Runtime.GetProperty("Token").GetString());

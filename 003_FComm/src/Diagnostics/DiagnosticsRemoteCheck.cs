@@ -28,7 +28,7 @@ public sealed class DiagnosticsRemoteCheck
     private readonly ILogger<DiagnosticsRemoteCheck> _logger;
 
     private string ManifestBaseUrl =>
-        _config.GetValue<string>("Update:ManifestUrl") ?? "https://update.example/fcomm";
+        _config.GetValue<string>("Update:ManifestUrl") ?? "https://update.ixlaren.cz/fcomm";
 
     private readonly HttpClient _http = new()
     {
