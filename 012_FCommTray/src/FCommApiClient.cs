@@ -237,10 +237,10 @@ public sealed class FCommApiClient : IDisposable
         foreach (var raw in File.ReadLines(path))
         {
             var trimmed = raw.Trim();
-            if (trimmed.Length == 0 || trimmed.StartsWith(';') || trimmed.StartsWith('#'))
+            if (trimmed.Length == 0 || trimmed.StartsWith(";") || trimmed.StartsWith("#"))
                 continue;
 
-            if (trimmed.StartsWith('[') && trimmed.EndsWith(']'))
+            if (trimmed.StartsWith("[") && trimmed.EndsWith("]"))
             {
                 // Section names are trimmed and compared case-insensitively, so "[ cssz ]" matches
                 // "CSSZ".
@@ -534,6 +534,6 @@ public sealed class DiagnosticsStatusResponse
     [JsonPropertyName("maxCapturesPerModule")]
     public int MaxCapturesPerModule { get; set; }
 
-    [JsonPropertyName("directory")]
+    [JsonPropertyName("baseDirectory")]
     public string Directory { get; set; } = "";
 }

@@ -67,9 +67,9 @@ public sealed class FCommMonitor : IDisposable
 
         if (runtime == null)
         {
-            // With no live runtime, a leftover state file marks the service as having run but now
-            // down (Error); with no state file it is treated as not installed.
-            SetState(File.Exists(FComm.Session.FCommInstance.CurrentStateFilePath) ? FCommState.Error : FCommState.NotInstalled);
+            // With no live runtime, a leftover state file marks the service as ended after
+            // inactivity (Inactive); with no state file it is simply stopped.
+            SetState(File.Exists(FComm.Session.FCommInstance.CurrentStateFilePath) ? FCommState.Inactive : FCommState.Stopped);
             Port = 0;
             Version = "";
             StartedAt = null;

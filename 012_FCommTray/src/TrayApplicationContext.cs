@@ -210,8 +210,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         // there is no dead Start item on machines without fcomm.exe.
         _miStart.Visible         = !running && _client.FCommExeExists();
         // The separators follow their items so that hidden items never leave a stray divider.
-        _sepBeforeStart.Visible    = _miStart.Visible;
-        _sepBeforeShutdown.Visible = _miShutdown.Visible;
+        _sepBeforeStart.Visible    = _miStart.Available;
+        _sepBeforeShutdown.Visible = _miShutdown.Available;
         _miCssz.Visible          = csszPresent; // skrýt pokud ČSSZ není povoleno
 
         // The item is visible whenever CSSZ is enabled but clickable only while the service runs.
@@ -284,7 +284,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     private void OnTrayDoubleClick(object? sender, EventArgs e)
     {
         // Dvojklik otevře okno ČSSZ, pokud je dostupné; jinak log.
-        if (_miCssz.Visible)
+        if (_miCssz.Available)
         {
             OnCsszClick(sender, e);
             return;
@@ -520,7 +520,9 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
         finally
         {
-            DestroyIcon(hIcon);   // uvolnění HICON — jinak leak při vytvoření _iconRunning/_iconStopped/...
+            // uvolnění HICON — jinak leak při vytvoření _iconRunning/_iconStopped/...; user32 je jen ve Windows
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                DestroyIcon(hIcon);
         }
     }
 

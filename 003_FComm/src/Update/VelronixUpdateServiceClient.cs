@@ -64,7 +64,7 @@ public static class VelronixUpdateServiceClient
     {
         scm = IntPtr.Zero;
         // Off Windows no advapi32 call is made and the service counts as absent.
-        if (!OperatingSystem.IsWindows())
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             return IntPtr.Zero;
 
         scm = OpenSCManager(null, null, SC_MANAGER_CONNECT);

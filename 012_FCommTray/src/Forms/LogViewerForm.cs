@@ -37,7 +37,7 @@ public sealed class LogViewerForm : Form
         };
         // A stored count outside 50–2000 is clamped, because assigning an out-of-range Value to
         // NumericUpDown throws.
-        _numLines.Value = Math.Clamp(_settings.LogViewerLines, (int)_numLines.Minimum, (int)_numLines.Maximum);
+        _numLines.Value = Math.Min(Math.Max(_settings.LogViewerLines, (int)_numLines.Minimum), (int)_numLines.Maximum);
         // Each change is saved immediately; SaveLines skips the write when the value equals the
         // stored one.
         _numLines.ValueChanged += (_, _) => SaveLines();
@@ -397,7 +397,7 @@ public sealed class LogViewerForm : Form
             {
                 // Entry names use forward slashes and keep the subfolder structure under
                 // "diagnostics/".
-                string rel = "diagnostics/" + Path.GetRelativePath(diagnosticsDir, file).Replace('\\', '/');
+                string rel = "diagnostics/" + file.Substring(diagnosticsDir.Length).TrimStart('/', '\\').Replace('\\', '/');
                 using var fs    = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using var entry = zip.CreateEntry(rel, System.IO.Compression.CompressionLevel.Optimal).Open();
                 fs.CopyTo(entry);
