@@ -1508,9 +1508,10 @@ public class Program
             try
             {
                 // ApplyAsync only starts the update. Progress is reported through /update/status;
-                // false means it did not start (installer-managed, or a channel the service refuses).
+                // false means it did not start (installer-managed, or a channel the service refuses),
+                // answered with 409 so that clients which read only the status (the tray) see it.
                 if (!await updateService.ApplyAsync(channel, ct))
-                    return ErrorResult(updateService.GetStatus().Error ?? "Update nelze spustit.", "UPDATE");
+                    return ErrorResult(updateService.GetStatus().Error ?? "Update nelze spustit.", "UPDATE", 409);
                 return Results.Ok(new { success = true, message = "Update zahájen. Sledujte stav přes GET /update/status." });
             }
             catch (Exception ex)

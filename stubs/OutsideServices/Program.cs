@@ -41,7 +41,8 @@ builder.WebHost.ConfigureKestrel(options =>
 var app = builder.Build();
 var oauth = new OAuthHandlers(data);
 var smtpUsers = data["smtpUsers"]!.AsObject().ToDictionary(u => u.Key, u => (string)u.Value!, StringComparer.OrdinalIgnoreCase);
-var smtp = new SmtpReceiver(dir, (user, password) => smtpUsers.TryGetValue(user, out var p) && p == password, oauth.CheckAccessToken);
+var smtp = new SmtpReceiver(dir, (user, password) => smtpUsers.TryGetValue(user, out var p) && p == password, oauth.CheckAccessToken,
+    data["smtpLocalDomains"]!.AsArray().Select(d => (string)d!).ToHashSet(StringComparer.OrdinalIgnoreCase));
 VatHandlers.Map(app, data);
 oauth.Map(app, dir);
 new FioHandlers(data).Map(app);

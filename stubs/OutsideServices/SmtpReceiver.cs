@@ -1,6 +1,7 @@
 // Stand-in for the mail servers FComm sends through: a small SMTP receiver on 127.0.0.1
 // (EHLO, AUTH PLAIN/LOGIN/XOAUTH2, MAIL, RCPT, DATA, RSET, NOOP, QUIT). Users come from data.json
-// ("smtpUsers"); XOAUTH2 accepts access tokens that the sign-in stand-in issued. Each message is
+// ("smtpUsers"); XOAUTH2 accepts access tokens that the sign-in stand-in issued. Without AUTH it
+// takes mail only for its own domains ("smtpLocalDomains"), as a receiving mail server does. Each message is
 // stored as FOLDER/mail/NNN.eml with a NNN.json envelope beside it.
 using System.Net;
 using System.Net.Sockets;
@@ -9,7 +10,7 @@ using System.Text.Json;
 
 namespace OutsideServices;
 
-public sealed class SmtpReceiver(string folder, Func<string, string, bool> checkPassword, Func<string, string, bool> checkToken)
+public sealed class SmtpReceiver(string folder, Func<string, string, bool> checkPassword, Func<string, string, bool> checkToken, ISet<string> localDomains)
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private int _count;
@@ -56,14 +57,19 @@ public sealed class SmtpReceiver(string folder, Func<string, string, bool> check
                     (user, authMethod) = await AuthAsync(arg, reader, writer);
                     break;
                 case "MAIL":
-                    if (user is null) { await writer.WriteLineAsync("530 Authentication required"); break; }
                     from = Address(arg);
                     to.Clear();
                     await writer.WriteLineAsync("250 OK");
                     break;
                 case "RCPT":
                     if (from is null) { await writer.WriteLineAsync("503 MAIL first"); break; }
-                    to.Add(Address(arg));
+                    var recipient = Address(arg);
+                    if (user is null && !localDomains.Contains(recipient[(recipient.IndexOf('@') + 1)..]))
+                    {
+                        await writer.WriteLineAsync("550 Relaying denied, authentication required");
+                        break;
+                    }
+                    to.Add(recipient);
                     await writer.WriteLineAsync("250 OK");
                     break;
                 case "DATA":
