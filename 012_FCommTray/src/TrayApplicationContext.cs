@@ -397,7 +397,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         finally
         {
             _miCheckUpdate.Enabled = true;
-            _miCheckUpdate.Text    = "Zkontrolovat aktualizace";
+            // The label follows the last check ("Aktualizovat na X" when one is available).
+            UpdateUpdateMenuItems();
         }
     }
 

@@ -427,7 +427,7 @@ public sealed class UpdateService(
     {
         string baseUrl = ManifestBaseUrl.TrimEnd('/', '\\');
         // Every channel other than "stable" reads the beta manifest.
-        string suffix = channel == "stable" ? "version.json" : "version-beta.json";
+        string suffix = string.Equals(channel, "stable", StringComparison.OrdinalIgnoreCase) ? "version.json" : "version-beta.json";
 
         if (IsHttpUrl(baseUrl))
         {

@@ -39,10 +39,10 @@ public sealed class AresService : IAresService
         if (vr is null && rzp is null)
             return ServiceResult<AresSubjectInfo>.Fail($"Subjekt s IČO {ico} nebyl v ARES nalezen.", "NOT_FOUND");
 
-        string V(string name) =>
-            new[] { vr, rzp }.Select(s => s?.Element(name)?.Value.Trim()).FirstOrDefault(v => !string.IsNullOrEmpty(v))
-            ?? new[] { vr, rzp }.Select(s => s?.Element("Adresa")?.Element(name)?.Value.Trim()).FirstOrDefault(v => !string.IsNullOrEmpty(v))
-            ?? "";
+        // A field from VR, else from RŽP; address fields are inside Adresa.
+        string V(string name) => new[] { vr, rzp }
+            .Select(s => (s?.Element(name) ?? s?.Element("Adresa")?.Element(name))?.Value.Trim())
+            .FirstOrDefault(v => !string.IsNullOrEmpty(v)) ?? "";
         DateOnly? D(string name) => DateOnly.TryParse(V(name), System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
 
         var pravniForma = V("PravniForma");
