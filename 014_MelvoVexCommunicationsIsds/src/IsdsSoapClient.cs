@@ -25,6 +25,7 @@ internal class IsdsSoapClient
     /// <summary>
     /// Odešle SOAP požadavek na zadaný endpoint a vrací XML odpověď.
     /// </summary>
+    /// <param name="targetDbId">Schránka nebo zpráva, které se požadavek týká; bez correlationId slouží jako ID diagnostiky.</param>
     public async Task<XDocument> PostAsync(
         string url, string operationBody, IsdsCredentials credentials,
         CancellationToken cancellationToken = default, string? correlationId = null, string? targetDbId = null)
