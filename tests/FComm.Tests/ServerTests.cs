@@ -52,7 +52,7 @@ public class ServerTests(ServerFixture fixture)
         Assert.True(File.Exists(server.RuntimeFile));
 
         var log = await server.Api.GetJson("/admin/log?lines=100000");
-        Assert.Equal(2000, Math.Max(log.GetProperty("data").GetArrayLength(), 2000));
+        Assert.InRange(log.GetProperty("data").GetArrayLength(), 1, 2000);
         Assert.Contains(File.ReadLines(Path.Combine(server.DataDir, "logs", "fcomm_0.log")), l => l.Contains(runtime.GetProperty("Port").GetInt32().ToString()));
 
         Assert.Equal(HttpStatusCode.OK, (await server.Api.PostAsync("/admin/shutdown", null)).StatusCode);
