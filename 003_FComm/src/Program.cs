@@ -1005,9 +1005,10 @@ public class Program
                 foreach (var f in req.Files)
                 {
                     string encodedContent;
+                    string? resolvedPath = null;
                     if (!string.IsNullOrEmpty(f.FilePath))
                     {
-                        if (!MelvoVex.Communications.Isds.IsdsAttachmentPath.TryResolveExistingFile(f.FilePath, out var resolvedPath, out var err))
+                        if (!MelvoVex.Communications.Isds.IsdsAttachmentPath.TryResolveExistingFile(f.FilePath, out resolvedPath, out var err))
                             return ErrorResult(err!, "FILE_NOT_FOUND");
 
                         // The file is read whole into memory and base64 encoded, which grows it by
@@ -1025,7 +1026,7 @@ public class Program
                     }
                     files.Add(new IsdsFileToSend
                     {
-                        FileDescr = MelvoVex.Communications.Isds.IsdsAttachmentPath.SanitizeFileDescr(f.FileDescr, f.FilePath),
+                        FileDescr = MelvoVex.Communications.Isds.IsdsAttachmentPath.SanitizeFileDescr(f.FileDescr, resolvedPath),
                         MimeType = f.MimeType,
                         FileMetaType = f.FileMetaType,
                         EncodedContent = encodedContent,

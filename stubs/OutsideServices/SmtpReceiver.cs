@@ -35,8 +35,8 @@ public sealed class SmtpReceiver(string folder, Func<string, string, bool> check
     {
         using var _ = client;
         var stream = client.GetStream();
-        var reader = new StreamReader(stream, Encoding.ASCII);
-        var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+        var reader = new StreamReader(stream, Encoding.Latin1);
+        var writer = new StreamWriter(stream, Encoding.Latin1) { NewLine = "\r\n", AutoFlush = true };
         string? user = null, authMethod = null, from = null;
         var to = new List<string>();
 
@@ -80,7 +80,7 @@ public sealed class SmtpReceiver(string folder, Func<string, string, bool> check
                         message.Append(dataLine.StartsWith("..") ? dataLine[1..] : dataLine).Append("\r\n");
                     var n = Interlocked.Increment(ref _count);
                     var name = Path.Combine(folder, "mail", n.ToString("D3"));
-                    await File.WriteAllTextAsync(name + ".eml", message.ToString());
+                    await File.WriteAllTextAsync(name + ".eml", message.ToString(), Encoding.Latin1);
                     await File.WriteAllTextAsync(name + ".json", JsonSerializer.Serialize(new { user, authMethod, from, to }));
                     await writer.WriteLineAsync($"250 OK queued as {n}");
                     from = null;

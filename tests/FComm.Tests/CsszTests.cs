@@ -72,7 +72,7 @@ public class CsszTests(ServerFixture fixture)
             if (polled.GetProperty("state").GetString() != "Pending" && polled.GetProperty("state").GetString() != "Processing") break;
             await Task.Delay(1000);
         }
-        Assert.Equal("Done", polled.GetProperty("state").GetString());
+        Assert.Equal("Rejected", polled.GetProperty("state").GetString());
         Assert.False(polled.GetProperty("isSuccess").GetBoolean());
         Assert.Equal(1, polled.GetProperty("errorCount").GetInt32());
 
@@ -84,7 +84,7 @@ public class CsszTests(ServerFixture fixture)
         Assert.True((await fixture.Api.PostJson($"/cssz/ack/{pendingId}", null)).GetProperty("data").GetProperty("acknowledged").GetBoolean());
         var listed = (await fixture.Api.GetJson("/cssz/submissions")).GetProperty("data").EnumerateArray()
             .Single(s => s.GetProperty("submissionId").GetString() == pendingId);
-        Assert.Equal("Done", listed.GetProperty("state").GetString());
+        Assert.Equal("Rejected", listed.GetProperty("state").GetString());
         Assert.NotEqual(JsonValueKind.Null, listed.GetProperty("deliveredToClientAt").ValueKind);
     }
 }

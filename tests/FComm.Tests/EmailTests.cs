@@ -48,6 +48,7 @@ public class EmailTests(ServerFixture fixture)
         Assert.True(body.GetProperty("data").GetProperty("imapSaved").GetBoolean(), body.ToString());
 
         var (eml, envelope) = Received().Single(m => m.Eml.Contains(subject));
+        Assert.Contains("v příloze posílám fakturu", eml);
         Assert.Contains("faktura.txt", eml);
         Assert.Contains(Convert.ToBase64String("FAKTURA 2026001"u8.ToArray()), eml);
         Assert.Equal(["prijemce@firma.example", "kopie@firma.example"], envelope.GetProperty("to").EnumerateArray().Select(t => t.GetString()));

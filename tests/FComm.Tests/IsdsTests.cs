@@ -37,7 +37,8 @@ public class IsdsTests(ServerFixture fixture)
             DmAnnotation = annotation,
             Files = new object[]
             {
-                new { FilePath = TempFile("zadost.txt", "Žádost o vydání"), FileDescr = "zadost.txt", MimeType = "text/plain", FileMetaType = "main" },
+                // A path whose non-breaking spaces were lost to '?': the name comes from the file found.
+                new { FilePath = TempFile("zadost 17.\u00A07.txt", "Žádost o vydání").Replace('\u00A0', '?'), MimeType = "text/plain", FileMetaType = "main" },
                 new { EncodedContent = Convert.ToBase64String("příloha"u8.ToArray()), FileDescr = "priloha:1.txt", MimeType = "text/plain", FileMetaType = "enclosure" },
             },
         }));
@@ -91,7 +92,7 @@ public class IsdsTests(ServerFixture fixture)
 
         var target = Path.Combine(fixture.Root, "isds-out", id);
         var detail = (await Post("messages/download", With(Office, new { MessageId = id, TargetPath = target }))).GetProperty("data");
-        Assert.Equal("Žádost o vydání", File.ReadAllText(Path.Combine(target, "zadost.txt")));
+        Assert.Equal("Žádost o vydání", File.ReadAllText(Path.Combine(target, "zadost 17. 7.txt")));
         Assert.Equal("příloha", File.ReadAllText(Path.Combine(target, "priloha_1.txt")));
         Assert.Equal(2, detail.GetProperty("attachments").GetArrayLength());
 

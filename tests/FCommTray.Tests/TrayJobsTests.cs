@@ -63,7 +63,7 @@ public sealed class TrayJobsTests(TrayFixture fixture) : IDisposable
     {
         var store = Path.Combine(FCommInstance.UserDataDir, "cssz", "cssz_submissions.json");
         Directory.CreateDirectory(Path.GetDirectoryName(store)!);
-        File.WriteAllText(store, Store(("hotovo", "Done"), ("ceka", "Pending")));
+        File.WriteAllText(store, Store(("hotovo", "Rejected"), ("ceka", "Pending")));
         Start();
 
         using var client = new FCommApiClient();
@@ -79,10 +79,11 @@ public sealed class TrayJobsTests(TrayFixture fixture) : IDisposable
         form.Show();
         var list = Find<ListView>(form);
         TrayFixture.Wait(() => list.Items.Count == 2, 20, "the window lists /cssz/submissions");
-        Assert.Contains(list.Items.Cast<ListViewItem>(), i => i.SubItems[8].Text == "hotovo");
+        list.Items.Cast<ListViewItem>().Single(i => i.SubItems[8].Text == "hotovo").Selected = true;
+        Assert.Contains(form.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<Label>()), l => l.Text == "3  ·  Neznámý typ formuláře");
         Assert.Empty(completed);
 
-        File.WriteAllText(store, Store(("hotovo", "Done"), ("ceka", "Done")));
+        File.WriteAllText(store, Store(("hotovo", "Rejected"), ("ceka", "Done")));
         TrayFixture.Wait(() => completed.Count == 1, 20, "the finished submission is announced");
         var later = DateTime.Now.AddSeconds(4);
         TrayFixture.Wait(() => DateTime.Now > later && awaiting == 2, 20, "next poll");
@@ -95,8 +96,8 @@ public sealed class TrayJobsTests(TrayFixture fixture) : IDisposable
         sb.Append(string.Join(",", submissions.Select(s =>
             $"\"{s.Id}\":{{\"SubmissionId\":\"{s.Id}\",\"CorrelationId\":\"C-{s.Id}\",\"ClassName\":\"CSSZ_PVPOJ\",\"VS\":\"1234\"," +
             $"\"Mode\":\"Test\",\"State\":\"{s.State}\",\"CreatedAt\":\"2026-12-01T08:00:00Z\",\"NextPollAt\":\"2099-01-01T00:00:00Z\"," +
-            (s.State == "Done"
-                ? $"\"CompletedAt\":\"2026-12-01T08:05:00Z\",\"FinalResult\":{{\"SubmissionId\":\"{s.Id}\",\"CorrelationId\":\"C-{s.Id}\",\"State\":\"Done\",\"IsSuccess\":false,\"ErrorCount\":1,\"MainErrorNumber\":\"3\",\"MainErrorMessage\":\"Neznámý typ formuláře\"}}"
+            (s.State != "Pending"
+                ? $"\"CompletedAt\":\"2026-12-01T08:05:00Z\",\"FinalResult\":{{\"SubmissionId\":\"{s.Id}\",\"CorrelationId\":\"C-{s.Id}\",\"State\":\"{s.State}\",\"IsSuccess\":false,\"ErrorCount\":1,\"MainErrorNumber\":\"3\",\"MainErrorMessage\":\"Neznámý typ formuláře\"}}"
                 : "\"CompletedAt\":null") + "}")));
         return sb.Append("}}").ToString();
     }

@@ -245,8 +245,7 @@ public sealed class CsszPollBackgroundService : BackgroundService
     /// </summary>
     private static CsszSubmitResult MapProcessingResult(GovTalkParsedResponse parsed, string submissionId, string correlationId)
     {
-        // Only the qualifier "error" counts as a failure; any other non-acknowledgement qualifier
-        // is treated as completed.
+        // The qualifier "error" is a failure; otherwise a ČSSZ message that counts errors is a refusal.
         var isError = parsed.Qualifier == "error";
         var csszMsg = parsed.CsszMessage;
 
@@ -255,7 +254,8 @@ public sealed class CsszPollBackgroundService : BackgroundService
             SubmissionId = submissionId,
             CorrelationId = correlationId,
 
-            State = isError ? CsszSubmissionState.Error : CsszSubmissionState.Done,
+            State = isError ? CsszSubmissionState.Error
+                : csszMsg?.CountErrors > 0 ? CsszSubmissionState.Rejected : CsszSubmissionState.Done,
             // Úspěch = není GovTalk Error a zpráva ČSSZ nehlásí žádné chyby.
             IsSuccess = !isError && (csszMsg?.CountErrors == 0 || csszMsg?.CountErrors == null),
 

@@ -577,7 +577,8 @@ internal sealed class CsszSubmissionService : ICsszSubmissionService
         {
             SubmissionId = submissionId,
             CorrelationId = correlationId,
-            State = isError ? CsszSubmissionState.Error : CsszSubmissionState.Done,
+            State = isError ? CsszSubmissionState.Error
+                : msg?.CountErrors > 0 ? CsszSubmissionState.Rejected : CsszSubmissionState.Done,
             IsSuccess = !isError && (msg?.CountErrors ?? 0) == 0,
             FormCount = msg?.CountTotal,
             ErrorCount = msg?.CountErrors,
