@@ -254,14 +254,15 @@ public class FioService : IFioService
 
                     var key = "message" + id;
                     // Searches the built text so that several messages for the same id are merged
-                    // into one line.
+                    // into one line; only lines after the [ordersDetails] header count, so a
+                    // message without an id never joins the [result] section's message line.
                     var currentText = sb.ToString();
                     
                     // AppendLine ends each line with Environment.NewLine, so the key is looked up
                     // after that.
                     var newLine = Environment.NewLine;
                     var idx = currentText.LastIndexOf(newLine + key + "=", StringComparison.Ordinal);
-                    if (idx >= 0)
+                    if (idx > currentText.LastIndexOf("[ordersDetails]", StringComparison.Ordinal))
                     {
                         // Skips the newline, the key and the "=" to reach the start of the value.
                         var valueStart = idx + newLine.Length + key.Length + 1;

@@ -185,7 +185,7 @@ public sealed class FCommApiClient : IDisposable
                 FileName = exePath,
                 WorkingDirectory = Path.GetDirectoryName(exePath)!,
                 UseShellExecute = true
-            });
+            })?.Dispose();
             // True means only that the process was launched, not that the service is up; the
             // monitor detects that later through the runtime file.
             return true;

@@ -257,6 +257,12 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     private void UpdateCsszMenuItem()
     {
+        // The monitor's count events may arrive on a worker thread, like its state events.
+        if (_tray.ContextMenuStrip!.InvokeRequired)
+        {
+            _tray.ContextMenuStrip.Invoke(UpdateCsszMenuItem);
+            return;
+        }
         // Label "ČSSZ podání (N čekajících)" nese informaci o čekajících ČSSZ podáních.
         if (_pendingCssz > 0 && _awaitingFaCssz > 0)
             _miCssz.Text = $"ČSSZ podání ({_pendingCssz} čekající, {_awaitingFaCssz} k převzetí FA)";
@@ -367,10 +373,15 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             await CheckUpdatesInBackgroundAsync();
 
-            // The error branch is reached only when no update is available. Null _stableUpdate,
-            // for example when the check was skipped because the service is not running, falls
-            // through to "up to date" with version "?".
-            if (_stableUpdate?.Available == true)
+            // The check is skipped while the service is not running, so neither an earlier result
+            // nor "up to date" is shown then. The error branch is reached only when no update is
+            // available.
+            if (_monitor.State != FCommState.Running)
+            {
+                MessageBox.Show("FComm neběží, aktualizace nelze zkontrolovat.",
+                                "FCommTray", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            else if (_stableUpdate?.Available == true)
             {
                 var r = MessageBox.Show(
                     $"Dostupná aktualizace fcomm {_stableUpdate.LatestVersion}.\n\n" +

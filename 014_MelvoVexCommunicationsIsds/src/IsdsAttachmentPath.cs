@@ -78,7 +78,8 @@ public static partial class IsdsAttachmentPath
     {
         resolvedPath = "";
         errorMessage = "";
-        if (string.IsNullOrWhiteSpace(path))
+        // Checked without the surrounding blanks and quotes, which are trimmed off below.
+        if (string.IsNullOrWhiteSpace(path?.Trim().Trim('"')))
         {
             errorMessage = "Cesta k příloze je prázdná. " + UnreadableAttachmentHint;
             return false;

@@ -6,7 +6,7 @@ public class VatTests(ServerFixture fixture)
     [Fact]
     public async Task Cz_check_answers_each_dic_from_the_register()
     {
-        var result = await fixture.Api.PostJson("/vat/cz/check", new { dics = new[] { "CZ26185610", "45274649", "12345678" } });
+        var result = await fixture.Api.PostJson("/vat/cz/check", new { dics = new[] { "CZ26185610", "45274649", "12345678", "CZ1234&5678" } });
         var byDic = result.EnumerateArray().ToDictionary(p => p.GetProperty("dic").GetString()!);
 
         var reliable = byDic["CZ26185610"];
@@ -19,6 +19,8 @@ public class VatTests(ServerFixture fixture)
 
         Assert.False(byDic["CZ45274649"].GetProperty("isReliable").GetBoolean());
         Assert.False(byDic["CZ12345678"].GetProperty("isVatPayer").GetBoolean());
+        // A stray XML character is sent as text, so the rest of the batch is still answered.
+        Assert.False(byDic["CZ1234&5678"].GetProperty("isVatPayer").GetBoolean());
 
         var empty = await fixture.Api.PostJson("/vat/cz/check", new { dics = Array.Empty<string>() });
         Assert.False(string.IsNullOrEmpty(empty.GetProperty("error").GetString()));

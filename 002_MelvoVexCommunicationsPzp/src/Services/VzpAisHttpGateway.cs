@@ -60,14 +60,20 @@ public sealed class VzpAisHttpGateway : IVzpAisGateway
             }
         }
 
-        // The download happens outside the lock, so several callers may fetch at once; the last
-        // one to store replaces and disposes the earlier certificate.
+        // The download happens outside the lock, so several callers may fetch at once; the first
+        // one to store wins, and a later one hands out that certificate and disposes its own.
+        var requestedAtUtc = DateTime.UtcNow;
         var pem = await _http.GetStringAsync(_options.PortalSignPemUrl, cancellationToken).ConfigureAwait(false);
         var portal = VzpAisPem.LoadCertificate(pem);
         lock (_pemLock)
         {
-            // The old cached certificate is disposed here even if another caller has just received
-            // it.
+            if (_cachedPem is not null && _cachedPemAtUtc >= requestedAtUtc)
+            {
+                portal.Dispose();
+                return _cachedPem;
+            }
+
+            // The old cached certificate, stale by now, is disposed when it is replaced.
             _cachedPem?.Dispose();
             _cachedPem = portal;
             _cachedPemAtUtc = DateTime.UtcNow;

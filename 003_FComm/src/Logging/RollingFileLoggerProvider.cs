@@ -230,8 +230,8 @@ internal sealed class RollingFileLogger : ILogger
         block.AppendLine($"║   OS: {_provider.OsVersion}");
         block.AppendLine($"║   PID: {_provider.Pid}");
         var uptime = DateTime.Now - _provider.StartedAt;
-        // The hh format wraps after 24 hours; an uptime of 1 day 2 hours prints as 02:00:00.
-        block.AppendLine($"║   Uptime: {uptime:hh\\:mm\\:ss}");
+        // Whole days come first, so an uptime of 1 day 2 hours prints as 1.02:00:00.
+        block.AppendLine($"║   Uptime: {uptime:d\\.hh\\:mm\\:ss}");
         block.Append("╚══════════════════════════════════════════════════════════════");
 
         _provider.WriteError(block.ToString());

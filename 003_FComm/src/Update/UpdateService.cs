@@ -79,9 +79,9 @@ public sealed class UpdateService(
 
         lock (_lock)
         {
-            // A check is refused only while applying; during a download it still runs, and it sets
-            // the state back to Idle at the end.
-            if (_state == UpdateState.Applying)
+            // A check is refused while downloading or applying, so it never sets a running update
+            // back to Idle.
+            if (_state is UpdateState.Downloading or UpdateState.Applying)
                 return new UpdateCheckResult { Error = "Update probíhá", CurrentVersion = AppVersion.Version };
 
             _state = UpdateState.Checking;

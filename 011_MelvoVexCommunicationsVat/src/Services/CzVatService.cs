@@ -150,7 +150,7 @@ internal class CzVatService : ICzVatService
     {
         var dicXml = new StringBuilder();
         foreach (var dic in cleanDics)
-            dicXml.Append($"<dic>{dic}</dic>");
+            dicXml.Append($"<dic>{System.Security.SecurityElement.Escape(dic)}</dic>");
 
         return
             "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n"

@@ -45,11 +45,12 @@ namespace MelvoVex.Communications.Vat.Services
 
             // Both producers write into one unbounded channel, so results stream out in completion
             // order, not input order. The continuation completes the writer whether the producers
-            // succeed, fault or are cancelled, which lets ReadAllAsync finish.
+            // succeed, fault or are cancelled, which lets ReadAllAsync finish, and unwraps to the
+            // producers' own outcome.
             var producer = Task.WhenAll(
                 ProcessCzAsync(czDics, channel.Writer, ct),
                 ProcessEuAsync(euDics, channel.Writer, ct)
-            ).ContinueWith(_ => channel.Writer.Complete(), TaskScheduler.Default);
+            ).ContinueWith(t => { channel.Writer.Complete(); return t; }, TaskScheduler.Default).Unwrap();
 
             await foreach (var result in channel.Reader.ReadAllAsync(ct))
                 yield return result;

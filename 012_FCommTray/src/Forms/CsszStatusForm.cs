@@ -199,9 +199,12 @@ public sealed class CsszStatusForm : Form
     private void ShowSelectedHint()
     {
         // A hover tip takes priority over the selection; the selected row's text is shown only
-        // once hover is cleared.
+        // once hover is cleared, but the selection is remembered for the next refresh.
         if (_hoverTip != null)
+        {
+            _selectedId = (_list.SelectedItems.Count > 0 ? _list.SelectedItems[0].Tag as RowTag : null)?.SubmissionId;
             return;
+        }
 
         if (_list.SelectedItems.Count == 0)
         {

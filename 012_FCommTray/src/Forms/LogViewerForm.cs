@@ -13,6 +13,8 @@ public sealed class LogViewerForm : Form
     private readonly Label _lblStatus;
     private readonly Button _btnSend;
     private readonly Button _btnDiag;
+    private readonly System.Drawing.Font _fontRegular = new("Consolas", 9f);
+    private readonly System.Drawing.Font _fontBold    = new("Consolas", 9f, System.Drawing.FontStyle.Bold);
     private bool _sending;
     private bool _diagBusy;
 
@@ -165,9 +167,8 @@ public sealed class LogViewerForm : Form
         {
             var (color, bold) = ClassifyLine(line);
             _rtb.SelectionColor = color;
-            // Each line gets its own Font object; bold is chosen per line by ClassifyLine.
-            _rtb.SelectionFont  = new System.Drawing.Font("Consolas", 9f,
-                bold ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular);
+            // The form's two fonts are shared by all lines; bold is chosen per line by ClassifyLine.
+            _rtb.SelectionFont  = bold ? _fontBold : _fontRegular;
             // AppendText writes with the selection colour and font set just above, which is what
             // colours each line.
             _rtb.AppendText(line + "\n");
