@@ -411,6 +411,14 @@ namespace Syvafen.PortalZP
                                 myRes.DebugXmlOdpoved.Kodovani = Encoding.UTF8;
                             }
                         }
+                        // The text is decoded again with the declared encoding, and the DATA and
+                        // PODPIS positions are found in it anew.
+                        odpString = myRes.DebugXmlOdpoved.Kodovani.GetString(myRes.DebugXmlOdpoved.Data);
+                        odpStringUp = odpString.ToUpper();
+                        po1 = odpStringUp.IndexOf("<DATA ");
+                        po2 = odpStringUp.IndexOf("</DATA>");
+                        po3 = odpStringUp.IndexOf("<PODPIS>");
+                        po4 = odpStringUp.IndexOf("</PODPIS>");
                     }
 
                     // Overeni podpisu serveru
@@ -582,6 +590,7 @@ namespace Syvafen.PortalZP
                                 else
                                 {
                                     tmpOdp.DataOdpovedi.Data = myRes.DebugXmlOdpoved.Kodovani.GetBytes(inpStr);
+                                    inpStr = inpStr.ToUpper();
                                 }
 
                                 // vyparsuju z ni kodovani
@@ -591,7 +600,7 @@ namespace Syvafen.PortalZP
                                 groupsEnc = encCmplRegExp.Matches(inpStr);
                                 if (groupsEnc.Count == 1)
                                 {
-                                    odpCmplEnc = groupsEnc[0].Groups[1].Value.ToUpper();
+                                    odpCmplEnc = groupsEnc[0].Groups[1].Value.ToUpper().Replace("UTF8", "UTF-8");
                                     if (supportedEncs.Contains(odpCmplEnc))
                                     {
                                         tmpOdp.DataOdpovedi.Kodovani = Encoding.GetEncoding(odpCmplEnc);
@@ -610,7 +619,7 @@ namespace Syvafen.PortalZP
                                         groupsEnc = gheadRegExp.Matches(inpStr[0..Math.Min(4096, inpStr.Length - 1)]);
                                         if (groupsEnc.Count == 1)
                                         {
-                                            odpCmplEnc = groupsEnc[0].Groups[1].Value.ToUpper();
+                                            odpCmplEnc = groupsEnc[0].Groups[1].Value.ToUpper().Replace("UTF8", "UTF-8");
                                             if (supportedEncs.Contains(odpCmplEnc))
                                             {
                                                 tmpOdp.DataOdpovedi.Kodovani = Encoding.GetEncoding(odpCmplEnc);

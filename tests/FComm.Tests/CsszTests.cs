@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace FComm.Tests;
@@ -59,6 +60,14 @@ public class CsszTests(ServerFixture fixture)
         Assert.Equal("Pending", pending.GetProperty("state").GetString());
         var pendingId = pending.GetProperty("submissionId").GetString();
 
+        // A filing whose certificate has left the store can't have its reply decrypted: it waits for
+        // a later poll instead of ending with the encrypted reply as its protocol.
+        var gone = ServerFixture.SelfSigned("CN=Test odebraný", RSA.Create(2048), DateTime.UtcNow.AddYears(1));
+        fixture.Server.AddCertificate(gone);
+        var goneId = (await fixture.Api.PostJson("/cssz/submit", new { ClassName = "CSSZ_PVPOJ", EnvelopeType = "PVPOJ", Thumbprint = gone.Thumbprint, XmlContent = Valid, SyncTimeoutSeconds = 0 }))
+            .GetProperty("data").GetProperty("submissionId").GetString();
+        File.Delete(Path.Combine(fixture.Server.Home, ".dotnet", "corefx", "cryptography", "x509stores", "my", gone.Thumbprint + ".pfx"));
+
         // The synchronous submission waits out the gateway's poll interval (30 s at least) once.
         var done = (await fixture.Api.PostJson("/cssz/submit", new { ClassName = "CSSZ_PVPOJ", EnvelopeType = "PVPOJ", Thumbprint = fixture.Rsa.Thumbprint, XmlContent = Valid, SyncTimeoutSeconds = 90 })).GetProperty("data");
         Assert.Equal("Done", done.GetProperty("state").GetString());
@@ -76,6 +85,17 @@ public class CsszTests(ServerFixture fixture)
         Assert.False(polled.GetProperty("isSuccess").GetBoolean());
         Assert.Equal(1, polled.GetProperty("errorCount").GetInt32());
 
+        JsonElement held = default;
+        for (var i = 0; i < 30; i++)
+        {
+            held = (await fixture.Api.GetJson("/cssz/submissions")).GetProperty("data").EnumerateArray()
+                .Single(s => s.GetProperty("submissionId").GetString() == goneId);
+            if (held.GetProperty("state").GetString() is not ("Pending" or "Processing") || held.GetProperty("nextPollAt").GetDateTime() > DateTime.UtcNow.AddMinutes(3)) break;
+            await Task.Delay(1000);
+        }
+        Assert.Equal("Pending", held.GetProperty("state").GetString());
+        Assert.True(held.GetProperty("nextPollAt").GetDateTime() > DateTime.UtcNow.AddMinutes(3));
+
         var byCorrelation = (await fixture.Api.GetJson($"/cssz/poll?correlationId={polled.GetProperty("correlationId").GetString()}")).GetProperty("data");
         Assert.Equal(pendingId, byCorrelation.GetProperty("submissionId").GetString());
         using (var unknown = await fixture.Api.GetAsync("/cssz/poll?correlationId=NEZNAME"))
@@ -86,5 +106,25 @@ public class CsszTests(ServerFixture fixture)
             .Single(s => s.GetProperty("submissionId").GetString() == pendingId);
         Assert.Equal("Rejected", listed.GetProperty("state").GetString());
         Assert.NotEqual(JsonValueKind.Null, listed.GetProperty("deliveredToClientAt").ValueKind);
+    }
+
+    [Fact]
+    public async Task Submit_leaves_an_unreadable_store_file_as_it_is()
+    {
+        var store = Path.Combine(fixture.Server.DataDir, "cssz", "cssz_submissions.json");
+        var saved = File.Exists(store) ? await File.ReadAllTextAsync(store) : null;
+        const string truncated = "{\n  \"Revision\": 3,\n  \"Submissions\": {\n    \"a1\": {";
+        await File.WriteAllTextAsync(store, truncated);
+        try
+        {
+            var result = await fixture.Api.PostJson("/cssz/submit", new { ClassName = "CSSZ_PVPOJ", EnvelopeType = "PVPOJ", Thumbprint = fixture.Rsa.Thumbprint, XmlContent = Valid, SyncTimeoutSeconds = 0 });
+            Assert.False(result.GetProperty("success").GetBoolean());
+            Assert.Equal(truncated, await File.ReadAllTextAsync(store));
+        }
+        finally
+        {
+            if (saved is null) File.Delete(store);
+            else await File.WriteAllTextAsync(store, saved);
+        }
     }
 }

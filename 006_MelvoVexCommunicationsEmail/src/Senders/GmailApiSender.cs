@@ -91,7 +91,7 @@ public class GmailApiSender
 
             // The token is used as it is, with no refresh, so it must be valid for the whole send.
             var credential = GoogleCredential.FromAccessToken(accessToken);
-            var service = new GmailService(new BaseClientService.Initializer
+            using var service = new GmailService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credential,
                 ApplicationName = "MelvoVex.Communications"

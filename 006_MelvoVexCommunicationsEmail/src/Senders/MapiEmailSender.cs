@@ -306,11 +306,14 @@ public class MapiEmailSender
 
             if (!string.IsNullOrEmpty(a.ContentBase64))
             {
-                // The temporary folder is created only when byte content has to be written.
-                Directory.CreateDirectory(tempDir);
+                // The temporary folder is created only when byte content has to be written; each
+                // attachment gets its own numbered subfolder, so two with the same name do not
+                // overwrite each other.
+                var attachmentDir = Path.Combine(tempDir, result.Count.ToString());
+                Directory.CreateDirectory(attachmentDir);
                 var safeName = SanitizeFileName(
                     string.IsNullOrWhiteSpace(a.Filename) ? "priloha.bin" : a.Filename);
-                var path = Path.Combine(tempDir, safeName);
+                var path = Path.Combine(attachmentDir, safeName);
                 // Invalid Base64 throws here and is reported by the general catch in SendAsync.
                 File.WriteAllBytes(path, Convert.FromBase64String(a.ContentBase64));
                 result.Add((path, safeName));

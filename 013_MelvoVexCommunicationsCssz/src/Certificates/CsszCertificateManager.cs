@@ -70,15 +70,23 @@ namespace MelvoVex.Communications.Cssz.Certificates
                 if (File.Exists(_certPath))
                 {
                     // Every call that misses the fast path reloads from disk and overwrites
-                    // _cachedCert, even when the file has not changed since the last load.
-                    _cachedCert = X509CertificateLoader.LoadCertificateFromFile(_certPath);
-                    // The one-day margin here differs from the 90-day refresh window: a cert with
-                    // 2 to 89 days left is still handed out, and only the background check renews
-                    // it early.
-                    if (_cachedCert.NotAfter > DateTime.Now.AddDays(1))
-                        return _cachedCert;
+                    // _cachedCert, even when the file has not changed since the last load. A file
+                    // that cannot be loaded is replaced by a download below.
+                    try
+                    {
+                        _cachedCert = X509CertificateLoader.LoadCertificateFromFile(_certPath);
+                        // The one-day margin here differs from the 90-day refresh window: a cert
+                        // with 2 to 89 days left is still handed out, and only the background
+                        // check renews it early.
+                        if (_cachedCert.NotAfter > DateTime.Now.AddDays(1))
+                            return _cachedCert;
 
-                    _logger.LogWarning("Šifrovací certifikát ČSSZ brzy expiruje nebo je prošlý, stahuji nový...");
+                        _logger.LogWarning("Šifrovací certifikát ČSSZ brzy expiruje nebo je prošlý, stahuji nový...");
+                    }
+                    catch (Exception loadEx)
+                    {
+                        _logger.LogError(loadEx, "Certifikát v cache je poškozený, stahuji nový...");
+                    }
                 }
 
                 // Stáhni nový
@@ -112,7 +120,7 @@ namespace MelvoVex.Communications.Cssz.Certificates
                         CachedPath = _certPath,
                     };
 
-                var cert     = X509CertificateLoader.LoadCertificateFromFile(_certPath);
+                using var cert = X509CertificateLoader.LoadCertificateFromFile(_certPath);
                 var meta     = LoadMeta();
                 return BuildStatus(cert, meta);
             }
@@ -170,6 +178,7 @@ namespace MelvoVex.Communications.Cssz.Certificates
                 // The value is fractional and can be negative. Example: NotAfter 45.6 days away
                 // gives 45.6 (logged as 45), which is below 90, so a refresh runs.
                 var daysLeft = (cert.NotAfter - DateTime.Now).TotalDays;
+                cert.Dispose();
 
                 if (daysLeft < RefreshBeforeExpiryDays)
                 {

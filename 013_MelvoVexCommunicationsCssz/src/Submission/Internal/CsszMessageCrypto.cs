@@ -95,14 +95,13 @@ internal sealed class CsszMessageCrypto
 
     public static byte[] DecryptAndDecompress(byte[] data)
     {
-        // Empty input returns an empty array, the same result as a decryption failure, so callers
-        // cannot tell the two apart.
+        // Empty input returns an empty array; a decryption failure throws instead, so callers can
+        // tell the two apart.
         if (data.Length < 1)
             return [];
 
         var envelope = new EnvelopedCms();
-        // Malformed input throws from Decode; only the Decrypt failure is turned into an empty
-        // result.
+        // Malformed input throws from Decode, and a failed Decrypt throws with its cause.
         envelope.Decode(data);
 
         try
@@ -111,10 +110,10 @@ internal sealed class CsszMessageCrypto
             // available to the current user.
             envelope.Decrypt();
         }
-        catch
+        catch (Exception ex)
         {
-            // Dešifrování selhalo – vrací se prázdný výsledek.
-            return [];
+            // Dešifrování selhalo – chyba jde volajícímu.
+            throw new CryptographicException($"Odpověď ČSSZ nelze dešifrovat: {ex.Message}", ex);
         }
 
         using var inputStream = new MemoryStream(envelope.ContentInfo.Content);

@@ -137,8 +137,8 @@ internal static class GovTalkParser
         if (!string.IsNullOrWhiteSpace(body?.Value))
         {
             parsed.EncryptedResponseData = Convert.FromBase64String(body.Value.Trim());
-            // The protocol is encrypted for the sender's certificate; without its key the whole
-            // Message stays as the raw XML.
+            // The protocol is encrypted for the sender's certificate; without its key decryption
+            // throws, so the reply is not taken as a result.
             var protocol = CsszMessageCrypto.DecryptAndDecompress(parsed.EncryptedResponseData);
             if (protocol.Length > 0)
                 parsed.RawXml = Encoding.UTF8.GetString(protocol);

@@ -59,8 +59,10 @@ public sealed class CsszPollBackgroundService : BackgroundService
     {
         _logger.LogInformation("CsszPollBackgroundService spuštěn.");
         // The queue is loaded even on instances that never get the lock, so HasUnfinished reflects
-        // the persisted file.
-        _store.Load();
+        // the persisted file. A file that cannot be read or written fails the load (the store logs
+        // why) and is left as it is, and the service still runs.
+        try { _store.Load(); }
+        catch (Exception) { }
 
         try
         {
@@ -143,7 +145,9 @@ public sealed class CsszPollBackgroundService : BackgroundService
         // The next time is set before purging, so a failing purge is not retried until an hour
         // later.
         _nextPurgeAt = now.AddHours(1);
-        var removed = _store.PurgeDelivered(CsszSubmissionStore.DefaultRetention, now);
+        int removed;
+        try { removed = _store.PurgeDelivered(CsszSubmissionStore.DefaultRetention, now); }
+        catch (Exception) { return; } // the store has logged why
         if (removed > 0)
             _logger.LogInformation("Uklizeno {Count} ČSSZ podání převzatých FA (retence {Days} dní)",
                 removed, CsszSubmissionStore.DefaultRetention.TotalDays);
@@ -204,8 +208,10 @@ public sealed class CsszPollBackgroundService : BackgroundService
                 sub.SubmissionId, sub.CorrelationId);
             // This keeps the previous state and delays the entry by 300 s (5 minutes). A failure
             // after MarkCompleted (e.g. cancellation during DELETE is caught in SendDeleteAsync)
-            // still lands here only if thrown before that point.
-            _store.UpdateState(sub.SubmissionId, sub.State, 300);
+            // still lands here only if thrown before that point. A store that cannot be written
+            // has logged why, and the entry stays due.
+            try { _store.UpdateState(sub.SubmissionId, sub.State, 300); }
+            catch (Exception) { }
         }
     }
 

@@ -353,8 +353,9 @@ public sealed class CsszSubmissionStore
         using (AcquireStoreLock())
         {
             // Changes are always applied to what is on disk now, not to the cache, so another
-            // process's recent writes are not lost.
-            var file = ReadFile();
+            // process's recent writes are not lost; a file that cannot be read fails the change
+            // and is left as it is.
+            var file = ReadFile(forChange: true);
             if (change(file.Submissions))
             {
                 file.Revision++;
@@ -366,9 +367,10 @@ public sealed class CsszSubmissionStore
                 }
                 catch (Exception ex)
                 {
-                    // A failed write is only logged; the cache below still takes the changed data,
-                    // so this process can see state that is not on disk.
+                    // A failed write is passed on to the caller, and the cache does not take the
+                    // unsaved change.
                     _logger.LogError(ex, "Nepodařilo se zapsat ČSSZ podání do {Path}", _persistencePath);
+                    throw;
                 }
             }
 
@@ -419,9 +421,10 @@ public sealed class CsszSubmissionStore
     /// <summary>
     /// Načte store. Během zápisu druhého procesu může být soubor dočasně
     /// nedostupný – IOException se několikrát opakuje, jiná chyba vrátí prázdný
-    /// store. Chybějící <c>SubmissionId</c> se doplní z klíče slovníku.
+    /// store, nebo se při změně (<paramref name="forChange"/>) předá volajícímu.
+    /// Chybějící <c>SubmissionId</c> se doplní z klíče slovníku.
     /// </summary>
-    private StoreFile ReadFile()
+    private StoreFile ReadFile(bool forChange = false)
     {
         var attempt = 0;
         while (true)
@@ -450,8 +453,10 @@ public sealed class CsszSubmissionStore
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Nepodařilo se načíst ČSSZ podání z {Path}", _persistencePath);
-                // Returning an empty store here means a following Mutate writes that empty store
-                // over an unreadable file.
+                // A change must not write an empty store over an unreadable file; a read just
+                // sees no filings.
+                if (forChange)
+                    throw;
                 return new StoreFile();
             }
 
