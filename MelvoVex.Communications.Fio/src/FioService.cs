@@ -6,7 +6,7 @@ namespace MelvoVex.Communications.Fio;
 
 public class FioService : IFioService
 {
-    private const string cOddMsg  = "||";
+    private const string cMsgSeparator = "||";
     private const string cUrlImport    = "import/";
     private const string cUrlPeriods   = "periods/";
     private const string cUrlLast      = "last/";
@@ -64,12 +64,10 @@ public class FioService : IFioService
 
             // Only a success status gets here; the XML is turned into sections for callers that
             // parse key=value lines.
-            var responseText = BuildCompatText(responseXml);
-
             return new FioImportResult
             {
                 FioOk = true,
-                ResponseText = responseText
+                ResponseText = BuildCompatText(responseXml)
             };
         }
         catch (HttpRequestException ex) when (ex.StatusCode.HasValue)
@@ -214,7 +212,7 @@ public class FioService : IFioService
         foreach (var child in parent.Elements(nodeName))
         {
             // Every value, the last one included, is followed by the separator.
-            sVal += child.Value + cOddMsg;
+            sVal += child.Value + cMsgSeparator;
         }
 
         if (sVal.Length > 0)
@@ -269,11 +267,11 @@ public class FioService : IFioService
                         var valueEnd = valueStart + currentText.Substring(valueStart).IndexOf(newLine, StringComparison.Ordinal);
                         // Inserts before that line's line break, so the line gets "value||" added
                         // to its end.
-                        sb.Insert(valueEnd, item.Value + cOddMsg);
+                        sb.Insert(valueEnd, item.Value + cMsgSeparator);
                     }
                     else
                     {
-                        sb.AppendLine(key + "=" + item.Value + cOddMsg);
+                        sb.AppendLine(key + "=" + item.Value + cMsgSeparator);
                     }
                 }
             }
