@@ -40,28 +40,28 @@ public sealed class AresService : IAresService
             return ServiceResult<AresSubjectInfo>.Fail($"Subjekt s IČO {ico} nebyl v ARES nalezen.", "NOT_FOUND");
 
         // A field from VR, else from RŽP; address fields are inside Adresa.
-        string V(string name) => new[] { vr, rzp }
+        string Field(string name) => new[] { vr, rzp }
             .Select(s => (s?.Element(name) ?? s?.Element("Adresa")?.Element(name))?.Value.Trim())
             .FirstOrDefault(v => !string.IsNullOrEmpty(v)) ?? "";
-        DateOnly? D(string name) => DateOnly.TryParse(V(name), System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
+        DateOnly? DateField(string name) => DateOnly.TryParse(Field(name), System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
 
-        var pravniForma = V("PravniForma");
+        var pravniForma = Field("PravniForma");
         var boxes = await _sds.GetInfoAsync(ico: ico, ct: ct);
         return ServiceResult<AresSubjectInfo>.Ok(new AresSubjectInfo
         {
             Ico = ico,
-            Dic = V("Dic"),
-            Nazev = V("Nazev"),
+            Dic = Field("Dic"),
+            Nazev = Field("Nazev"),
             PravniForma = pravniForma,
             PravniFormaNazev = pravniForma.Length > 0 ? await _pravniFormy.GetNameAsync(pravniForma, ct) : "",
-            Ulice = V("Ulice"),
-            CisloPopisne = V("CisloPopisne"),
-            CisloOrientacni = V("CisloOrientacni"),
-            Obec = V("Obec"),
-            Psc = V("Psc").Replace(" ", ""),
-            TextovaAdresa = V("TextovaAdresa"),
-            DatumVzniku = D("DatumVzniku"),
-            DatumZaniku = D("DatumZaniku"),
+            Ulice = Field("Ulice"),
+            CisloPopisne = Field("CisloPopisne"),
+            CisloOrientacni = Field("CisloOrientacni"),
+            Obec = Field("Obec"),
+            Psc = Field("Psc").Replace(" ", ""),
+            TextovaAdresa = Field("TextovaAdresa"),
+            DatumVzniku = DateField("DatumVzniku"),
+            DatumZaniku = DateField("DatumZaniku"),
             DataBoxes = boxes.Success ? boxes.Data! : [],
         });
     }
