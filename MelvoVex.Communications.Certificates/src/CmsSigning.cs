@@ -76,15 +76,14 @@ public static class CmsSigning
     /// </summary>
     public static string FormatSigningError(CryptographicException ex)
     {
-        // These decimal values are the unsigned forms of HRESULTs. For example, 2148532334 is
-        // 0x8010006E, the same as ScardWCancelledByUser.
+        // The decimal values are the unsigned forms of HRESULTs.
         var hints = unchecked((uint)ex.HResult) switch
         {
             2147943623u or 2148073526u => " Podepsání bylo zrušeno uživatelem.",
             2148073494u => " Privátní klíč certifikátu není dostupný (karta vytažená, jiná session, nebo klíč jen v 32bit CSP).",
-            2148073506u or 2148073511u =>
+            unchecked((uint)NteSilentContext) or unchecked((uint)NteInvalidParameter) =>
                 " U certifikátu na čipové kartě (I.CA) se nepovedlo předat parametry podpisu CSP/KSP – typicky chybí dialog PIN, karta není vložená, nebo je zastaralý I.CA SecureStore.",
-            2148532334u => " Zadání PINu k čipové kartě bylo zrušeno.",
+            unchecked((uint)ScardWCancelledByUser) => " Zadání PINu k čipové kartě bylo zrušeno.",
             _ => string.Empty,
         };
 
