@@ -218,10 +218,7 @@ internal class CzVatService : ICzVatService
             // Results follow the register's order and are built from the returned dic attribute,
             // not from the caller's input.
             foreach (var platceEl in responseEl.Elements(ns + "statusPlatceDPH"))
-            {
-                var info = ParsePlatceElement(platceEl, ns);
-                payers.Add(info);
-            }
+                payers.Add(ParsePlatceElement(platceEl, ns));
 
             return ServiceResult<List<CzVatPayerInfo>>.Ok(payers);
         }
