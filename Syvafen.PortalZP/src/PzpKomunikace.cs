@@ -189,8 +189,8 @@ namespace Syvafen.PortalZP
             }
 
             // nacteni info zpu
-            var zpMetaData = Syvafen.PortalZP.Internal.PzpKomUtils.VratPlatnouZP(this.InpZP);
-            var serviceMetaData = Syvafen.PortalZP.Internal.PzpKomUtils.VratPlatnouSluzbu(this.InpSluzba);
+            var zpMetaData = PzpKomUtils.VratPlatnouZP(this.InpZP);
+            var serviceMetaData = PzpKomUtils.VratPlatnouSluzbu(this.InpSluzba);
             urlPzpCert = urlPzpBrana != "" ? $"{urlPzpBrana.Substring(0, urlPzpBrana.LastIndexOf("/"))}/portal_sign.pem" : zpMetaData.CertUrl;
             urlPzpBrana = urlPzpBrana != "" ? urlPzpBrana : zpMetaData.GateURL;
 
@@ -312,13 +312,13 @@ namespace Syvafen.PortalZP
 
                 bool isCompressed = false;
 
-                if (outXml.Length > 10 * 1024)
+                if (outXml.Length > cKompreseLimit)
                 {
                     string outCompressedXml = outXml.Replace(", komprimovano: ne -->", ", komprimovano: ano -->");
-                    var cptStr = PzpKomUtils.B64KomprimujString(outCompressedXml);
-                    if (cptStr != "")
+                    var compressedB64 = PzpKomUtils.B64KomprimujString(outCompressedXml);
+                    if (compressedB64 != "")
                     {
-                        outXml = cptStr;
+                        outXml = compressedB64;
                         isCompressed = true;
                         myRes.DebugXmlVyzva.Data = Encoding.UTF8.GetBytes(outCompressedXml);
                         PzpKomUtils.Loguj("MAIN ::: Požadavek byl úspěšně zkomprimován");
@@ -331,32 +331,32 @@ namespace Syvafen.PortalZP
 
                 OnZahajenoOdesilani(new EventArgs());
 
-                var prod_no = $"PORTALZPCSNET6.DLL verze {PZPDLL_Version} {(AceSigner.IsWin32() ? "32bit" : "64bit")}";
+                var userAgent = $"PORTALZPCSNET6.DLL verze {PZPDLL_Version} {(AceSigner.IsWin32() ? "32bit" : "64bit")}";
                 PzpKomUtils.Loguj("SENDDATA >>> Odeslání požadavku na server Portálu ZP na URL " + urlPzpBrana);
                 SSLKomunikace kom = new SSLKomunikace()
                 {
                     Timeout = TimeSpan.FromMilliseconds(mojeTimeout),
-                    UserAgent = prod_no
+                    UserAgent = userAgent
                 };
 
-                var mojeRoz = $"request={PzpKomUtils.MyURIEncodeString(outXml)}{(isCompressed ? "&request_compression=zip" : "")}";
+                var postData = $"request={PzpKomUtils.MyURIEncodeString(outXml)}{(isCompressed ? "&request_compression=zip" : "")}";
 
                 Task<SSLResponse> t = Task.Run(async () =>
                 {
-                    return await kom.ProvedPostPozadavek(urlPzpBrana, mojeRoz, "application/x-www-form-urlencoded");
+                    return await kom.ProvedPostPozadavek(urlPzpBrana, postData, "application/x-www-form-urlencoded");
                 });
 
-                var ress = t.Result;
+                var postRes = t.Result;
                 t.Dispose();
 
-                myRes.DebugXmlOdpoved.Data = ress.httpResponse;
-                myRes.DebugXmlOdpoved.Kodovani = ress.httpEncoding ?? Encoding.UTF8;
-                if (ress.httpCode != 200)  // OK
+                myRes.DebugXmlOdpoved.Data = postRes.httpResponse;
+                myRes.DebugXmlOdpoved.Kodovani = postRes.httpEncoding ?? Encoding.UTF8;
+                if (postRes.httpCode != 200)  // OK
                 {
-                    var errCode = (ress.httpCode == 999 ? ERR_USER_SRVUNAVAIL : (ress.httpCode == -9 ? ERR_TIMEOUT : ERR_USER_HTTPERROR));
-                    var errMsg = ress.httpCode == 999 ? "" : (ress.httpCode == -9 ? $"{this.Timeout}" : $"{ress.httpCode}");
+                    var errCode = (postRes.httpCode == 999 ? ERR_USER_SRVUNAVAIL : (postRes.httpCode == -9 ? ERR_TIMEOUT : ERR_USER_HTTPERROR));
+                    var errMsg = postRes.httpCode == 999 ? "" : (postRes.httpCode == -9 ? $"{this.Timeout}" : $"{postRes.httpCode}");
                     SetInternalError(ref myRes, errCode, errMsg, PzpKomunikaceFormatOdpovedi.TEXT);
-                    PzpKomUtils.Loguj("SENDDATA <<< Chybný HTTP Response Code: " + ress.httpCode + ((ress.httpCode == -9) ? " (TIMEOUT)" : ""));
+                    PzpKomUtils.Loguj("SENDDATA <<< Chybný HTTP Response Code: " + postRes.httpCode + ((postRes.httpCode == -9) ? " (TIMEOUT)" : ""));
                     return myRes;
                 }
                 else
@@ -437,13 +437,13 @@ namespace Syvafen.PortalZP
                         // stahni certifikat
                         PzpKomUtils.Loguj("GETCERT >>> Stažení podepisovacího certifikátu serveru z URL " + urlPzpCert);
                         kom.Timeout = TimeSpan.FromMilliseconds(10000);
-                        var desRes = Task.Run(async () =>
+                        var certRes = Task.Run(async () =>
                         {
                             return await kom.ProvedGetPozadavek(urlPzpCert);
                         }).Result;
                         t.Dispose();
 
-                        if (desRes.httpCode != 200)
+                        if (certRes.httpCode != 200)
                         {
                             PzpKomUtils.Loguj("GETCERT <<< Certifikát nebyl stažen");
                             throw (new Exception("Nepodařilo se stáhnout certifikát pro ověření podpisu"));
@@ -473,7 +473,7 @@ namespace Syvafen.PortalZP
 
                         // vytvor certstore a verifikuj podpis
                         AceSigner.SetCfgCodePageNumberW((short)(odpEnc == "ISO-8859-2" ? PzpKomUtils.CodePage.pzpCP_CP1250 : PzpKomUtils.CodePage.pzpCP_UTF8));
-                        AceSigner.SetCertStorePemW(System.Text.Encoding.UTF8.GetString(desRes.httpResponse));
+                        AceSigner.SetCertStorePemW(System.Text.Encoding.UTF8.GetString(certRes.httpResponse));
                         AceSigner.VerifyDetachedW(sigDataSig, sigDataXml);
                         var errNumber = AceSigner.GetLastErrorNumberW();
                         string errStr;
@@ -499,11 +499,11 @@ namespace Syvafen.PortalZP
                     XElement odpElement = XElement.Parse(odpString);
                     XElement dataElement = null;
                     // find DATA element
-                    foreach (var currXE in odpElement.Elements())
+                    foreach (var childElement in odpElement.Elements())
                     {
-                        if (currXE.Name.LocalName.ToLower() == "data")
+                        if (childElement.Name.LocalName.ToLower() == "data")
                         {
-                            dataElement = currXE;
+                            dataElement = childElement;
                             break;
                         }
                     }
@@ -615,8 +615,8 @@ namespace Syvafen.PortalZP
                                 {
                                     if (inpStr.Contains("</BODY>") && inpStr.Contains("</HTML>") && inpStr.Contains("<HEAD>"))
                                     {
-                                        var gheadRegExp = new Regex(@"<meta\s.*?;\s*charset\s*=\s*(.*?)[""'].*?>", RegexOptions.IgnoreCase);
-                                        groupsEnc = gheadRegExp.Matches(inpStr[0..Math.Min(4096, inpStr.Length - 1)]);
+                                        var metaCharsetRegExp = new Regex(@"<meta\s.*?;\s*charset\s*=\s*(.*?)[""'].*?>", RegexOptions.IgnoreCase);
+                                        groupsEnc = metaCharsetRegExp.Matches(inpStr[0..Math.Min(4096, inpStr.Length - 1)]);
                                         if (groupsEnc.Count == 1)
                                         {
                                             odpCmplEnc = groupsEnc[0].Groups[1].Value.ToUpper().Replace("UTF8", "UTF-8");
@@ -775,7 +775,7 @@ namespace Syvafen.PortalZP
                 tmp.Add(new PzpInputData
                 {
                     NazevSouboru = "ZPRAVA.XML",
-                    B64Obsah = PzpKomUtils.CreateB64Iso88592Xml($"<zprava id=\"{idZ.ToString()}\" />")
+                    B64Obsah = PzpKomUtils.CreateB64Iso88592Xml($"<zprava id=\"{idZ}\" />")
                 });
             }
             this.InpDataIn = tmp.ToArray();
@@ -804,7 +804,7 @@ namespace Syvafen.PortalZP
                 tmp.Add(new PzpInputData
                 {
                     NazevSouboru = "ZPRAVA_PRECTI.XML",
-                    B64Obsah = PzpKomUtils.CreateB64Iso88592Xml($"<zprava id=\"{idZ.ToString()}\" />")
+                    B64Obsah = PzpKomUtils.CreateB64Iso88592Xml($"<zprava id=\"{idZ}\" />")
                 });
             }
             this.InpDataIn = tmp.ToArray();
@@ -832,7 +832,7 @@ namespace Syvafen.PortalZP
                 tmp.Add(new PzpInputData
                 {
                     NazevSouboru = "ZPRAVA_SMAZ.XML",
-                    B64Obsah = PzpKomUtils.CreateB64Iso88592Xml($"<zprava id=\"{idZ.ToString()}\" />")
+                    B64Obsah = PzpKomUtils.CreateB64Iso88592Xml($"<zprava id=\"{idZ}\" />")
                 });
             }
             this.InpDataIn = tmp.ToArray();
