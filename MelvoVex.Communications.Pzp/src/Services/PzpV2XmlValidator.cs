@@ -19,7 +19,7 @@ public sealed class PzpV2XmlValidator
     public const string HozNamespace = "http://xmlns.vzp.cz/hromadneOznameniZamestnavatele/v2";
     public const string PppzNamespace = "http://xmlns.vzp.cz/PrehledPlatbyZamestnavatele/v9";
     /// <summary>
-    /// This value is not read anywhere in the shown code.
+    /// Not read anywhere in this project.
     /// </summary>
     public const string PilotKodZp = "999";
 

@@ -8,9 +8,9 @@ public sealed class VzpAisHttpGateway : IVzpAisGateway
 {
     private readonly HttpClient _http;
     private readonly VzpAisOptions _options;
-    private X509Certificate2? _cachedPem;
-    private DateTime _cachedPemAtUtc;
-    private readonly object _pemLock = new();
+    private X509Certificate2? _cachedPortalCert;
+    private DateTime _cachedPortalCertAtUtc;
+    private readonly object _portalCertLock = new();
 
     public VzpAisHttpGateway(HttpClient http, Microsoft.Extensions.Options.IOptions<VzpAisOptions> options)
     {
@@ -46,16 +46,16 @@ public sealed class VzpAisHttpGateway : IVzpAisGateway
 
     public async Task<X509Certificate2> GetPortalSignCertificateAsync(CancellationToken cancellationToken = default)
     {
-        lock (_pemLock)
+        lock (_portalCertLock)
         {
             // Cachovaný certifikát portálu platí 12 h a jen pokud sám ještě neexpiruje.
-            if (_cachedPem is not null && DateTime.UtcNow - _cachedPemAtUtc < TimeSpan.FromHours(12))
+            if (_cachedPortalCert is not null && DateTime.UtcNow - _cachedPortalCertAtUtc < TimeSpan.FromHours(12))
             {
                 // This compares local time, because NotAfter is in local time. A certificate with
                 // 5 minutes or less left is fetched again.
-                if (_cachedPem.NotAfter > DateTime.Now.AddMinutes(5))
+                if (_cachedPortalCert.NotAfter > DateTime.Now.AddMinutes(5))
                 {
-                    return _cachedPem;
+                    return _cachedPortalCert;
                 }
             }
         }
@@ -65,19 +65,19 @@ public sealed class VzpAisHttpGateway : IVzpAisGateway
         var requestedAtUtc = DateTime.UtcNow;
         var pem = await _http.GetStringAsync(_options.PortalSignPemUrl, cancellationToken).ConfigureAwait(false);
         var portal = VzpAisPem.LoadCertificate(pem);
-        lock (_pemLock)
+        lock (_portalCertLock)
         {
-            if (_cachedPem is not null && _cachedPemAtUtc >= requestedAtUtc)
+            if (_cachedPortalCert is not null && _cachedPortalCertAtUtc >= requestedAtUtc)
             {
                 portal.Dispose();
-                return _cachedPem;
+                return _cachedPortalCert;
             }
 
             // The old cached certificate, stale by now, is disposed when it is replaced.
-            _cachedPem?.Dispose();
-            _cachedPem = portal;
-            _cachedPemAtUtc = DateTime.UtcNow;
-            return _cachedPem;
+            _cachedPortalCert?.Dispose();
+            _cachedPortalCert = portal;
+            _cachedPortalCertAtUtc = DateTime.UtcNow;
+            return _cachedPortalCert;
         }
     }
 
@@ -88,7 +88,7 @@ public sealed class VzpAisHttpGateway : IVzpAisGateway
             return string.Empty;
         }
 
-        var t = body.Trim();
-        return t.Length > 400 ? t[..400] + "…" : t;
+        var trimmed = body.Trim();
+        return trimmed.Length > 400 ? trimmed[..400] + "…" : trimmed;
     }
 }

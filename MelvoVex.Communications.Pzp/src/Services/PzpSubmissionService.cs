@@ -157,9 +157,9 @@ public class PzpSubmissionService : IPzpSubmissionService
         catch (Exception ex)
         {
             _logger.LogError(ex, "{Message}", ex.Message);
-            PzpSendResult pzpSendResult2 = Fail("EXCEPTION", ex.Message);
-            CaptureDiagnostics(request.Zp, request.Sluzba, request.VstupniSoubory, pzpSendResult2);
-            return pzpSendResult2;
+            PzpSendResult failResult = Fail("EXCEPTION", ex.Message);
+            CaptureDiagnostics(request.Zp, request.Sluzba, request.VstupniSoubory, failResult);
+            return failResult;
         }
     }
 
@@ -184,17 +184,17 @@ public class PzpSubmissionService : IPzpSubmissionService
         X509Certificate2 x509Certificate;
         try
         {
-            using X509Store s = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            s.Open(OpenFlags.ReadOnly);
+            using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
             // validOnly false also finds expired or untrusted certificates; the first match is
             // used.
-            X509Certificate2Collection x509Certificate2Collection = s.Certificates.Find(X509FindType.FindByThumbprint, request.Thumbprint, validOnly: false);
-            x509Certificate = ((x509Certificate2Collection.Count > 0) ? x509Certificate2Collection[0] : null);
+            X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, request.Thumbprint, validOnly: false);
+            x509Certificate = found.Count > 0 ? found[0] : null;
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            _logger.LogError(ex2, "{Message}", ex2.Message);
-            return Fail("CERT_STORE_ERROR", "Chyba při přístupu do Certificate Store: " + ex2.Message);
+            _logger.LogError(ex, "{Message}", ex.Message);
+            return Fail("CERT_STORE_ERROR", "Chyba při přístupu do Certificate Store: " + ex.Message);
         }
 
         if (x509Certificate == null)
@@ -206,13 +206,12 @@ public class PzpSubmissionService : IPzpSubmissionService
         string path = Path.Combine(Path.GetTempPath(), $"pzp_novy_cert_{Guid.NewGuid():N}.cer");
         try
         {
-            byte[] rawData = x509Certificate.Export(X509ContentType.Cert);
-            File.WriteAllBytes(path, rawData);
+            File.WriteAllBytes(path, x509Certificate.Export(X509ContentType.Cert));
         }
-        catch (Exception ex3)
+        catch (Exception ex)
         {
-            _logger.LogError(ex3, "{Message}", ex3.Message);
-            return Fail("CERT_EXPORT_ERROR", "Chyba při exportu certifikátu do .cer: " + ex3.Message);
+            _logger.LogError(ex, "{Message}", ex.Message);
+            return Fail("CERT_EXPORT_ERROR", "Chyba při exportu certifikátu do .cer: " + ex.Message);
         }
 
         try
@@ -277,7 +276,7 @@ public class PzpSubmissionService : IPzpSubmissionService
             {
                 ["zp"] = zp,
                 ["kodChyby"] = result.KodChyby
-            }, null, null, ".bin", null, ".bin").GetAwaiter().GetResult();
+            }).GetAwaiter().GetResult();
         }
         catch
         {
@@ -296,7 +295,7 @@ public class PzpSubmissionService : IPzpSubmissionService
                 byte[] data = result.Odpoved[0].DataOdpovedi.Data;
                 if (data != null && data.Length != 0)
                 {
-                    odpoved = result.Odpoved[0].DataOdpovedi.Kodovani.GetString(result.Odpoved[0].DataOdpovedi.Data);
+                    odpoved = result.Odpoved[0].DataOdpovedi.Kodovani.GetString(data);
                 }
             }
         }
