@@ -175,7 +175,7 @@ public sealed class CsszPollBackgroundService : BackgroundService
                     ["className"] = sub.ClassName,
                     ["submissionId"] = sub.SubmissionId,
                     ["httpStatus"] = ((int)resp.StatusCode).ToString()
-                }, null, null, ".bin", null, ".bin", ct);
+                }, ct: ct);
 
             var parsed = GovTalkParser.ParseXml(responseText);
 

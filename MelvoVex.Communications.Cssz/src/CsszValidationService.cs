@@ -124,11 +124,11 @@ internal class CsszValidationService : ICsszValidationService
         // The root is imported into a fresh document, so only the root element and its subtree are
         // sent. This drops the XML declaration, DOCTYPE, comments and processing instructions
         // outside the root.
-        var poloDocument = new XmlDocument();
-        var importedNode = poloDocument.ImportNode(document.DocumentElement, true);
-        poloDocument.AppendChild(importedNode);
+        var rootOnlyDocument = new XmlDocument();
+        var importedNode = rootOnlyDocument.ImportNode(document.DocumentElement, true);
+        rootOnlyDocument.AppendChild(importedNode);
 
-        return poloDocument.DocumentElement!;
+        return rootOnlyDocument.DocumentElement!;
     }
 
     private static ValidationResult MapToValidationResult(ValidujPodaniOdpovedType response)

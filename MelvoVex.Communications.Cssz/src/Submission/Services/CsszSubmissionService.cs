@@ -172,7 +172,7 @@ internal sealed class CsszSubmissionService : ICsszSubmissionService
                     ["mode"] = request.Mode.ToString(),
                     ["className"] = request.ClassName,
                     ["httpStatus"] = ((int)resp.StatusCode).ToString()
-                }, null, null, ".bin", null, ".bin", ct);
+                }, ct: ct);
 
             parsed = GovTalkParser.ParseXml(responseXml);
         }
@@ -272,8 +272,8 @@ internal sealed class CsszSubmissionService : ICsszSubmissionService
                 var pollContent = new ByteArrayContent(pollXml);
                 pollContent.Headers.ContentType =
                     MediaTypeHeaderValue.Parse("text/xml; charset=utf-8");
-                var pr = await http.PostAsync(pollUrl, pollContent, ct);
-                var pollRespXml = await pr.Content.ReadAsStringAsync(ct);
+                var pollHttpResponse = await http.PostAsync(pollUrl, pollContent, ct);
+                var pollRespXml = await pollHttpResponse.Content.ReadAsStringAsync(ct);
                 _logger.LogDebug("ČSSZ Poll odpověď:\n{Body}", pollRespXml);
                 await _diagnostics.CaptureAsync("cssz", "poll", correlationId,
                     System.Text.Encoding.UTF8.GetString(pollXml), pollRespXml,
@@ -281,8 +281,8 @@ internal sealed class CsszSubmissionService : ICsszSubmissionService
                     {
                         ["mode"] = request.Mode.ToString(),
                         ["className"] = request.ClassName,
-                        ["httpStatus"] = ((int)pr.StatusCode).ToString()
-                    }, null, null, ".bin", null, ".bin", ct);
+                        ["httpStatus"] = ((int)pollHttpResponse.StatusCode).ToString()
+                    }, ct: ct);
                 pollResp = GovTalkParser.ParseXml(pollRespXml);
             }
             catch (Exception ex)
@@ -542,8 +542,7 @@ internal sealed class CsszSubmissionService : ICsszSubmissionService
             var responseText = await deleteResp.Content.ReadAsStringAsync(ct);
             await _diagnostics.CaptureAsync("cssz", "delete", correlationId,
                 System.Text.Encoding.UTF8.GetString(deleteBytes), responseText,
-                new Dictionary<string, string> { ["httpStatus"] = ((int)deleteResp.StatusCode).ToString() },
-                null, null, ".bin", null, ".bin", ct);
+                new Dictionary<string, string> { ["httpStatus"] = ((int)deleteResp.StatusCode).ToString() }, ct: ct);
 
             // DELETE může vrátit acknowledgement — čekej 30s a pošli znovu
             var parsed = GovTalkParser.ParseXml(responseText);
