@@ -37,7 +37,7 @@ internal class IsdsService : IIsdsService
                 </GetOwnerInfoFromLogin2>
                 """;
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/DsManage");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathAccess);
             var doc = await _soap.PostAsync(url, body, credentials, ct);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -68,7 +68,7 @@ internal class IsdsService : IIsdsService
                 </GetUserInfoFromLogin2>
                 """;
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/DsManage");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathAccess);
             var doc = await _soap.PostAsync(url, body, credentials, ct);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -98,7 +98,7 @@ internal class IsdsService : IIsdsService
                 </GetPasswordInfo>
                 """;
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/DsManage");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathAccess);
             var doc = await _soap.PostAsync(url, body, credentials, ct);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -149,7 +149,7 @@ internal class IsdsService : IIsdsService
                 </FindDataBox2>
                 """;
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/df");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathSearch);
             // The searched box ID, when given, is passed as the target, which PostAsync may use
             // for the request. With no DbId it is null.
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: request.DbId);
@@ -219,7 +219,7 @@ internal class IsdsService : IIsdsService
                 </ISDSSearch3>
                 """;
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/df");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathSearch);
             var doc = await _soap.PostAsync(url, body, credentials, ct);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -258,7 +258,7 @@ internal class IsdsService : IIsdsService
                        "  <dbID>" + IsdsSoapClient.XmlEncode(dbId) + "</dbID>\r\n" +
                        "</CheckDataBox>";
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/df");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathSearch);
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: dbId);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -294,7 +294,7 @@ internal class IsdsService : IIsdsService
         try
         {
             var body = BuildMessageListBody("GetListOfReceivedMessages", from, to, offset, limit);
-            var url  = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dx");
+            var url  = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathInfo);
             var doc  = await _soap.PostAsync(url, body, credentials, ct);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -324,7 +324,7 @@ internal class IsdsService : IIsdsService
         try
         {
             var body = BuildMessageListBody("GetListOfSentMessages", from, to, offset, limit);
-            var url  = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dx");
+            var url  = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathInfo);
             var doc  = await _soap.PostAsync(url, body, credentials, ct);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -356,7 +356,7 @@ internal class IsdsService : IIsdsService
                 "  <dmID>" + IsdsSoapClient.XmlEncode(messageId) + "</dmID>\r\n" +
                 "</MessageEnvelopeDownload>";
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dx");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathInfo);
             // The message ID is passed as targetDbId, in the same parameter that search and check
             // pass a box ID through.
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: messageId);
@@ -390,7 +390,7 @@ internal class IsdsService : IIsdsService
                 "  <dmID>" + IsdsSoapClient.XmlEncode(messageId) + "</dmID>\r\n" +
                 "</MessageDownload>";
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dz");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathOperations);
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: messageId);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -418,7 +418,7 @@ internal class IsdsService : IIsdsService
                 "  <dmID>" + IsdsSoapClient.XmlEncode(messageId) + "</dmID>\r\n" +
                 "</SignedMessageDownload>";
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dz");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathOperations);
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: messageId);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -452,7 +452,7 @@ internal class IsdsService : IIsdsService
                 "  <dmID>" + IsdsSoapClient.XmlEncode(messageId) + "</dmID>\r\n" +
                 "</SignedSentMessageDownload>";
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dz");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathOperations);
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: messageId);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -485,7 +485,7 @@ internal class IsdsService : IIsdsService
                 "  <dmID>" + IsdsSoapClient.XmlEncode(messageId) + "</dmID>\r\n" +
                 "</GetDeliveryInfo>";
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dx");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathInfo);
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: messageId);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -514,7 +514,7 @@ internal class IsdsService : IIsdsService
                 "  <dmID>" + IsdsSoapClient.XmlEncode(messageId) + "</dmID>\r\n" +
                 "</GetSignedDeliveryInfo>";
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dx");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathInfo);
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: messageId);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -549,7 +549,7 @@ internal class IsdsService : IIsdsService
                 "  <dmID>" + IsdsSoapClient.XmlEncode(messageId) + "</dmID>\r\n" +
                 "</MarkMessageAsDownloaded>";
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dx");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathInfo);
             var doc = await _soap.PostAsync(url, body, credentials, ct, targetDbId: messageId);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -583,7 +583,7 @@ internal class IsdsService : IIsdsService
                 </CreateMessage>
                 """;
 
-            var url = IsdsEnvironment.GetUrl(credentials.UseTest, "/DS/dz");
+            var url = IsdsEnvironment.GetUrl(credentials.UseTest, IsdsEnvironment.PathOperations);
             var doc = await _soap.PostAsync(url, body, credentials, ct);
 
             var (status, msg) = IsdsSoapClient.GetStatus(doc);
@@ -902,10 +902,10 @@ internal class IsdsService : IIsdsService
         // Firm name wins. Otherwise the result is "Given Last", or just the last name. Given names
         // without a last name give "", so a person with only pnGivenNames shows no name.
         if (!string.IsNullOrEmpty(firmName)) return firmName;
-        var fn = IsdsSoapClient.GetValue(el, "pnGivenNames");
-        var ln = IsdsSoapClient.GetValue(el, "pnLastName");
-        if (!string.IsNullOrEmpty(ln))
-            return string.IsNullOrEmpty(fn) ? ln : $"{fn} {ln}";
+        var givenNames = IsdsSoapClient.GetValue(el, "pnGivenNames");
+        var lastName = IsdsSoapClient.GetValue(el, "pnLastName");
+        if (!string.IsNullOrEmpty(lastName))
+            return string.IsNullOrEmpty(givenNames) ? lastName : $"{givenNames} {lastName}";
         return "";
     }
 
