@@ -19,4 +19,4 @@ mkdir -p "$data"
  "VzpAis":{"GatewayUrl":"http://127.0.0.1:$http/vzp/kom_brana.phtml","PortalSignPemUrl":"http://127.0.0.1:$http/vzp/portal_sign.pem"}}
 JSON
 PATH="$root/stubs:$root/.tools:$PATH" HTTPS_PROXY="http://127.0.0.1:$(port proxyPort)" NO_PROXY=localhost,127.0.0.1 SSL_CERT_FILE="$dir/ca.pem" \
-  dotnet "$root/003_FComm/bin/Debug/net10.0/FComm.dll"
+  dotnet "$root/FComm/bin/Debug/net10.0/FComm.dll"

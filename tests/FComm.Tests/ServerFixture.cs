@@ -23,7 +23,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public HttpClient Api => Server.Api;
     private Process? _stub;
 
-    public static string FCommDll => Path.Combine(RepoRoot, "003_FComm", "bin", Configuration, "net10.0", "FComm.dll");
+    public static string FCommDll => Path.Combine(RepoRoot, "FComm", "bin", Configuration, "net10.0", "FComm.dll");
 
     public async Task InitializeAsync()
     {

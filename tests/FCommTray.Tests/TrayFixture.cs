@@ -12,7 +12,7 @@ public sealed class TrayFixture : IDisposable
 {
     public static readonly string RepoRoot = FindRepoRoot();
     private static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name;
-    public static readonly string FCommDir = Path.Combine(RepoRoot, "003_FComm", "bin", Configuration, "net10.0");
+    public static readonly string FCommDir = Path.Combine(RepoRoot, "FComm", "bin", Configuration, "net10.0");
 
     public string StubDir { get; } = Path.Combine(FCommInstance.UserDataDir, "..", "stand-in");
     public JsonElement Ports { get; }

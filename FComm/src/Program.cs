@@ -366,7 +366,7 @@ public class Program
                     var code = codeMatch.Success ? codeMatch.Groups[1].Value : "";
                     // The ID from the body is preferred. The request's own ID is used only when
                     // the body carries none.
-                    var corr = corrMatch.Success ? corrMatch.Groups[1].Value : (context.Items.TryGetValue("CorrelationId", out var c2) ? c2 as string ?? "" : "");
+                    var corr = corrMatch.Success ? corrMatch.Groups[1].Value : (context.Items.TryGetValue("CorrelationId", out var requestCorr) ? requestCorr as string ?? "" : "");
                     endpointLogger.LogWarning("API chyba [{Method} {Path}] corr={Corr} code={Code}: {Error}",
                         context.Request.Method, path, corr, code, err);
                 }
