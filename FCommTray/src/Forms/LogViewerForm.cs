@@ -245,7 +245,7 @@ public sealed class LogViewerForm : Form
 
             // The contact address is passed both as sender and as the last argument, so it is
             // either the typed address or MailFrom.
-            await DoklMailSender.SendMailAsync(
+            await SupportMailSender.SendMailAsync(
                 contactEmail,
                 MailTo,
                 subject,
@@ -336,7 +336,7 @@ public sealed class LogViewerForm : Form
         int sid = FComm.Session.FCommInstance.CurrentSessionId;
         string log  = FComm.Session.FCommInstance.LogFilePath(sid);
         string err  = FComm.Session.FCommInstance.ErrorLogFilePath(sid);
-        string trErr = Path.Combine(FComm.Session.FCommInstance.LogDir, "fcomm_client_errors.log");
+        string clientErr = Path.Combine(FComm.Session.FCommInstance.LogDir, "fcomm_client_errors.log");
         string diag = FComm.Session.FCommInstance.DiagnosticsDir;
 
         (string Path, string ZipName)[] sources = {
@@ -344,7 +344,7 @@ public sealed class LogViewerForm : Form
             (log  + ".1", Path.GetFileName(log)  + ".1"),
             (err,    Path.GetFileName(err)),
             (err  + ".1", Path.GetFileName(err)  + ".1"),
-            (trErr,  Path.GetFileName(trErr)),
+            (clientErr,  Path.GetFileName(clientErr)),
             (FComm.Session.FCommInstance.MachineConfigIniPath,
                     "FComm.ini")
         };

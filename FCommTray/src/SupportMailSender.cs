@@ -7,7 +7,7 @@ namespace FCommTray;
 /// Odeslání diagnostického balíčku podpoře e-mailem (SMTP). Server a port jsou ve FComm.ini:
 /// [Support] SmtpHost, SmtpPort (výchozí 25).
 /// </summary>
-public static class DoklMailSender
+public static class SupportMailSender
 {
     /// <summary>Odešle zprávu s přílohou; při chybě vyhodí výjimku (volající zobrazí její text).</summary>
     public static async Task SendMailAsync(string from, string to, string subject, string body,
